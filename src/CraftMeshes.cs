@@ -119,45 +119,54 @@ namespace BrireRa
             foreach (Part part in vessel.parts)
             {
                 if (BDArmoryCraft.IsWingStore(part, up)) continue;
-                foreach (Renderer r in part.GetComponentsInChildren<Renderer>(false))
+                foreach (Surface surface in Read(part))
+                    yield return surface;
+            }
+        }
+
+        /// <summary>
+        /// The world-space surfaces of one part's own renderers; lazy like the vessel's.
+        /// </summary>
+        public static IEnumerable<Surface> Read(Part part)
+        {
+            foreach (Renderer r in part.GetComponentsInChildren<Renderer>(false))
+            {
+                if (!r.enabled) continue;
+                // The real filter is on the owning Part.
+                if (r.GetComponentInParent<Part>() != part) continue;
+                if (r.sharedMaterial != null && r.sharedMaterial.shader != null
+                    && r.sharedMaterial.shader.name.StartsWith("Waterfall")) continue;
+
+                var skinned = r as SkinnedMeshRenderer;
+                MeshFilter mf = r.GetComponent<MeshFilter>();
+                Mesh mesh = skinned != null ? skinned.sharedMesh
+                          : r is MeshRenderer && mf != null ? mf.sharedMesh
+                          : null;
+                if (mesh == null) continue;
+                if (skinned == null && !mesh.isReadable) continue;
+
+                Mesh baked = null;
+                Vector3[] verts;
+                int[] tris;
+                try
                 {
-                    if (!r.enabled) continue;
-                    // The real filter is on the owning Part.
-                    if (r.GetComponentInParent<Part>() != part) continue;
-                    if (r.sharedMaterial != null && r.sharedMaterial.shader != null
-                        && r.sharedMaterial.shader.name.StartsWith("Waterfall")) continue;
-
-                    var skinned = r as SkinnedMeshRenderer;
-                    MeshFilter mf = r.GetComponent<MeshFilter>();
-                    Mesh mesh = skinned != null ? skinned.sharedMesh
-                              : r is MeshRenderer && mf != null ? mf.sharedMesh
-                              : null;
-                    if (mesh == null) continue;
-                    if (skinned == null && !mesh.isReadable) continue;
-
-                    Mesh baked = null;
-                    Vector3[] verts;
-                    int[] tris;
-                    try
+                    if (skinned != null)
                     {
-                        if (skinned != null)
-                        {
-                            baked = new Mesh();
-                            skinned.BakeMesh(baked);             // main thread
-                            mesh = baked;
-                        }
-                        verts = mesh.vertices;
-                        tris  = mesh.triangles;
-                        for (int i = 0; i < verts.Length; i++)
-                            verts[i] = skinned != null
-                                ? r.transform.position + r.transform.rotation * verts[i]
-                                : r.transform.TransformPoint(verts[i]);
+                        baked = new Mesh();
+                        skinned.BakeMesh(baked);             // main thread
+                        mesh = baked;
                     }
-                    finally { if (baked != null) UnityEngine.Object.Destroy(baked); }
-
-                    yield return new Surface { Vertices = verts, Triangles = tris,
-                                               Owner = part, Name = r.name };
+                    verts = mesh.vertices;
+                    tris  = mesh.triangles;
+                    for (int i = 0; i < verts.Length; i++)
+                        verts[i] = skinned != null
+                            ? r.transform.position + r.transform.rotation * verts[i]
+                            : r.transform.TransformPoint(verts[i]);
                 }
+                finally { if (baked != null) UnityEngine.Object.Destroy(baked); }
+
+                yield return new Surface { Vertices = verts, Triangles = tris,
+                                           Owner = part, Name = r.name };
             }
         }
     }

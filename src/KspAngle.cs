@@ -31,10 +31,10 @@ namespace BrireRa
         public static double InflowBeta(Vessel v)
         {
             // The flow is the negated velocity in the reference frame, so the sign of beta follows
-            // the oncoming air.
+            // the oncoming air; it meets the nose, the reference's up axis, from ahead.
             Vector3d flow =
                 -v.ReferenceTransform.InverseTransformDirection(v.srf_velocity);
-            return Math.Atan2(flow.x, flow.z);
+            return Math.Atan2(flow.x, -flow.y);
         }
 
         public static double PropagationBeta(Vessel v)

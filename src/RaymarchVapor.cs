@@ -1217,7 +1217,7 @@ namespace BrireRa
         }
 
         /// <summary>Convex hull of a point set in the x-z plane (Andrew's monotone chain).</summary>
-        private static List<Vector3> HullXZ(List<Vector3> points)
+        internal static List<Vector3> HullXZ(List<Vector3> points)
         {
             var p = new List<Vector3>(points);
             p.Sort((a, b) => a.x != b.x ? a.x.CompareTo(b.x) : a.z.CompareTo(b.z));

@@ -60,4 +60,115 @@ namespace BrireRa.Aeronautic
             return new Quat(r.X * l, r.Y * l, r.Z * l, r.W * l);
         }
     }
+
+    /// <summary>
+    /// Trail layouts for a wing without recorded history, plus lookups on laid-out point arrays.
+    /// </summary>
+    public static class Trails
+    {
+        private const int PointCount = 64;
+        private const int LastSegment = PointCount - 2;
+        private const double RollupContraction = 0.21460183660255172;
+
+        /// <summary>
+        /// Places PointCount points from the tip along the body-axis flow direction, matching
+        /// TrailHistory.Paths when history is too short.
+        /// </summary>
+        public static TrailPaths Straight(TrailLayout layout, TrailPaths into = null)
+        {
+            double spacing = layout.LengthM / (PointCount - 1);
+            TrailPaths paths = into ?? new TrailPaths();
+            paths.SpacingM = spacing;
+            Lay(layout, spacing, 1, paths.Positive);
+            Lay(layout, spacing, -1, paths.Negative);
+            return paths;
+        }
+
+        private static void Lay(TrailLayout layout, double spacing, int side, float[] points)
+        {
+            for (int n = 0; n < PointCount; n++)
+            {
+                double along = n * spacing;
+                double x, y, z;
+                ShedOffset(layout, along, side, out x, out y, out z);
+                x += along * layout.CosAlpha;
+                y += along * layout.SinAlpha;
+                z += along * layout.FlowZ;
+                points[n * 3] = (float)x;
+                points[n * 3 + 1] = (float)y;
+                points[n * 3 + 2] = (float)z;
+            }
+        }
+
+        /// <summary>
+        /// Rollup rises from 0 at the tip toward 1 with scale RollupM (floored at 1 mm); at along =
+        /// RollupM it is about 0.63. Span then shrinks by at most the contraction factor, and
+        /// height drops linearly with Descent.
+        /// </summary>
+        public static void ShedOffset(TrailLayout layout, double along, int side, out double x, out double y, out double z)
+        {
+            double rollup = 1d - System.Math.Exp(-along / System.Math.Max(layout.RollupM, 0.001));
+            x = layout.TipX;
+            y = layout.TipY - along * layout.Descent;
+            z = side * layout.SemispanM * (1d - RollupContraction * rollup);
+        }
+
+        /// <summary>
+        /// Linear interpolation by distance; along is clamped to the path, and the segment index is
+        /// capped at LastSegment so i + 5 stays within the array.
+        /// </summary>
+        public static void Point(float[] points, double spacing, double along, out double x, out double y, out double z)
+        {
+            double position = System.Math.Min(System.Math.Max(along / System.Math.Max(spacing, 1e-06), 0d), PointCount - 1);
+            int segment = System.Math.Min((int)System.Math.Floor(position), LastSegment);
+            double t = position - segment;
+            int i = segment * 3;
+            x = points[i] + ((double)points[i + 3] - (double)points[i]) * t;
+            y = points[i + 1] + ((double)points[i + 4] - (double)points[i + 1]) * t;
+            z = points[i + 2] + ((double)points[i + 5] - (double)points[i + 2]) * t;
+        }
+
+        /// <summary>
+        /// Returns the distance along the path closest to a point; negative values mean the point
+        /// is ahead of the first point along the flow direction.
+        /// </summary>
+        public static double NearestAlong(float[] points, double spacing, double cosAlpha, double sinAlpha, double flowZ, double x, double y, double z)
+        {
+            double length = spacing * (PointCount - 1);
+            double along = (x - points[0]) * cosAlpha + (y - points[1]) * sinAlpha + (z - points[2]) * flowZ;
+            if (along < 0d)
+            {
+                return along;
+            }
+
+            // Two projection passes onto the local segment refine the first straight-line
+            // estimate; a degenerate segment stops early.
+            for (int pass = 0; pass < 2; pass++)
+            {
+                double from = System.Math.Min(along, length);
+
+                double ax, ay, az;
+                Point(points, spacing, from, out ax, out ay, out az);
+
+                double bx, by, bz;
+                Point(points, spacing, System.Math.Min(from + spacing, length), out bx, out by, out bz);
+
+                double dx = bx - ax;
+                double dy = by - ay;
+                double dz = bz - az;
+                double segmentLength = System.Math.Sqrt(dx * dx + dy * dy + dz * dz);
+                if (segmentLength < 1e-06)
+                {
+                    break;
+                }
+
+                dx /= segmentLength;
+                dy /= segmentLength;
+                dz /= segmentLength;
+                along = System.Math.Max(from + (x - ax) * dx + (y - ay) * dy + (z - az) * dz, 0d);
+            }
+
+            return along;
+        }
+    }
 }
