@@ -63,10 +63,17 @@ namespace BrireRa.Tests
     /// so its settings and shaders are read anew.</summary>
     public static class ModCopy
     {
+        private static readonly string root = Path.Combine(Path.GetTempPath(), "brirera-" + Guid.NewGuid().ToString("N"));
+
+        static ModCopy()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(root, true);
+        }
+
         public static Assembly Load(string settings, bool shaders = true)
         {
             string source = Path.Combine(Host.GameData(), "BrireRa");
-            string mod = Path.Combine(Path.GetTempPath(), "brirera-" + Guid.NewGuid().ToString("N"), "GameData", "BrireRa");
+            string mod = Path.Combine(root, Guid.NewGuid().ToString("N"), "GameData", "BrireRa");
             Directory.CreateDirectory(Path.Combine(mod, "Plugins"));
             File.Copy(Path.Combine(source, "Plugins", "BrireRa.dll"), Path.Combine(mod, "Plugins", "BrireRa.dll"));
             if (shaders)

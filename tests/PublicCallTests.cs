@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using BrireRa.Aeronautic;
 using Example;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Xunit;
 
 namespace BrireRa.Tests
@@ -33,19 +30,9 @@ namespace BrireRa.Tests
             Assert.Equal(name, VaporQuality.Name(preset));
         }
 
-        /// <summary>A straight wing of 9.2 m span and 2.2 m chord on a 7 m body, measured as the program measures.</summary>
         private static VaporDriver Driver()
         {
-            var wings = new List<SurfacePolygon>();
-            foreach (double side in new[] { 1.0, -1.0 })
-                wings.Add(new SurfacePolygon
-                {
-                    X = new[] { -0.6, 1.6, 1.6, -0.6 }, Y = new double[4],
-                    Z = new[] { 0.6 * side, 0.6 * side, 4.6 * side, 4.6 * side },
-                    ThicknessM = 0.12, NormalY = 1.0
-                });
-            Assert.True(AirframeBuilder.Build(wings, -3.5, 3.5, 0.6, 0.0, 10000.0, out var airframe, out var shape));
-            KspBaseline.Prepare(shape);
+            TestWing.Build(out var airframe, out var shape);
             var driver = new VaporDriver(VaporShaders.Raymarch);
             driver.SetAirframe(airframe, shape);
             return driver;

@@ -46,7 +46,6 @@ namespace UnityEngine
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public override bool Equals(object other) => other is Vector2 v && x == v.x && y == v.y;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-        public override string ToString() => string.Format("({0:F2}, {1:F2})", x, y);
     }
 
     public struct Vector3
@@ -159,8 +158,6 @@ namespace UnityEngine
             return FromColumns(x, y, z);
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
         private static Quaternion FromColumns(Vector3 x, Vector3 y, Vector3 z)
         {
             float trace = x.x + y.y + z.z;
@@ -182,8 +179,6 @@ namespace UnityEngine
             float t = (float)Math.Sqrt(1f + z.z - x.x - y.y) * 2f;
             return new Quaternion((z.x + x.z) / t, (z.y + y.z) / t, 0.25f * t, (x.y - y.x) / t);
         }
-
-        public override string ToString() => string.Format("({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
     /// <summary>A 4x4 matrix stored by columns, applied to column vectors as Unity does.</summary>
@@ -271,11 +266,6 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
-
         /// <summary>The general inverse by cofactors; a singular matrix gives zero, as in Unity.</summary>
         public Matrix4x4 inverse
         {
@@ -323,9 +313,5 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size => extents * 2f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
-        public override string ToString() => "Center: " + center + ", Extents: " + extents;
     }
 }

@@ -69,6 +69,7 @@ namespace UnityEngine
 
         internal override void OnDestroyed()
         {
+            transform.parent?.children.Remove(transform);
             foreach (var child in transform.children.ToArray()) Destroy(child.gameObject);
             foreach (var c in components.ToArray()) Destroy(c);
         }

@@ -83,7 +83,6 @@ namespace UnityEngine
         public void SetTexture(int id, Texture value) => properties[id] = value;
 
         public float GetFloat(string name) => properties.TryGetValue(Shader.PropertyToID(name), out var v) ? (float)v : 0f;
-        public Vector4 GetVector(string name) => properties.TryGetValue(Shader.PropertyToID(name), out var v) ? (Vector4)v : Vector4.zero;
         public Texture GetTexture(string name) => properties.TryGetValue(Shader.PropertyToID(name), out var v) ? (Texture)v : null;
     }
 
