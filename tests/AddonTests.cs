@@ -73,12 +73,15 @@ namespace BrireRa.Tests
         }
 
         [Fact]
-        public void VerboseLogsTheFlightStateEveryTwoSeconds()
+        public void VerboseLogsTheFlightStateEveryTwoSecondsAndTheRemeasureTiming()
         {
-            Player();
+            var v = Player();
             StartFlight(ModCopy.Load("Verbose = true\n"));
             PlayerLoop.Run(3f, 0.02f);
             Assert.Equal(2, Count("wing vapor: raymarch: 200 m/s alpha"));
+            v.parts[1].transform.localPosition += new Vector3(0f, -0.4f, 0f);
+            v.parts[2].transform.localPosition += new Vector3(0f, -0.4f, 0f);
+            Assert.True(RunUntil(() => Count("m off the measured pose, airframe again") == 1));
         }
     }
 
