@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -22,16 +21,14 @@ namespace Example
         public static Assembly LoadPlugin(string gameData) =>
             Assembly.LoadFrom(Path.Combine(gameData, "BrireRa", "Plugins", "BrireRa.dll"));
 
-        public static List<Component> StartAddons(Assembly plugin, KSPAddon.Startup scene)
+        public static void StartAddons(Assembly plugin, KSPAddon.Startup scene)
         {
-            var started = new List<Component>();
             foreach (var type in plugin.GetTypes())
             {
                 var addon = type.GetCustomAttribute<KSPAddon>();
                 if (addon != null && addon.startup == scene)
-                    started.Add(Scene.Track(new GameObject(type.Name)).AddComponent(type));
+                    Scene.Track(new GameObject(type.Name)).AddComponent(type);
             }
-            return started;
         }
     }
 }

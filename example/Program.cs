@@ -1,15 +1,14 @@
 // The start: does KSP's part and no more. Loads the plug-in from GameData/, creates the add-ons of the
 // main menu and then of the flight scene by their KSPAddon attribute, sets up a flight with the player's
 // aircraft and a second one nearby, runs three seconds of frames and prints what the flight camera's
-// volume pass draws. An optional argument names another GameData folder.
+// volume pass draws.
 using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Example;
 
-var gameData = args.Length > 0 ? args[0] : Host.GameData();
-var plugin = Host.LoadPlugin(gameData);
+var plugin = Host.LoadPlugin(Host.GameData());
 Host.StartAddons(plugin, KSPAddon.Startup.MainMenu);
 PlayerLoop.Frame(0.02f);
 

@@ -8,8 +8,8 @@ namespace Example
     /// aircraft built of parts with meshes. Flight values are set as plain state, as the game would.</summary>
     public static class Scene
     {
-        public const double Radius = 600000.0, Mu = 3.5316e12, SeaLevelDensity = 1.225;
-        public const float Gravity = 9.81f;
+        private const double Radius = 600000.0, Mu = 3.5316e12, SeaLevelDensity = 1.225, Altitude = 1000.0;
+        private const float Gravity = 9.81f;
         private static readonly List<GameObject> objects = new List<GameObject>();
         private static uint nextId = 1;
 
@@ -22,11 +22,12 @@ namespace Example
             return o;
         }
 
-        /// <summary>The planet below the origin at the given altitude, the sun high in the sky, and the flight camera.</summary>
-        public static void Flight(double altitude = 1000.0)
+        /// <summary>The planet a kilometre below the origin, the sun high in the sky, and the flight camera looking
+        /// at the origin.</summary>
+        public static void Flight()
         {
             Planet = Track(new GameObject("Kerbin")).AddComponent<CelestialBody>();
-            Planet.position = new Vector3d(0, -(Radius + altitude), 0);
+            Planet.position = new Vector3d(0, -(Radius + Altitude), 0);
             Planet.gravParameter = Mu;
             Planet.atmosphere = true;
             Planet.atmosphereDepth = 70000.0;
@@ -39,15 +40,10 @@ namespace Example
             var cameraObject = Track(new GameObject("Camera 00"));
             Camera = cameraObject.AddComponent<Camera>();
             Camera.farClipPlane = 750000f;
-            Look(new Vector3(-14f, 6f, -24f), Vector3.zero);
+            Camera.transform.position = new Vector3(-14f, 6f, -24f);
+            Camera.transform.rotation = Quaternion.LookRotation(-Camera.transform.position, Vector3.up);
             Track(new GameObject("FlightCamera")).AddComponent<FlightCamera>().mainCamera = Camera;
             FlightGlobals.ready = true;
-        }
-
-        public static void Look(Vector3 from, Vector3 at)
-        {
-            Camera.transform.position = from;
-            Camera.transform.rotation = Quaternion.LookRotation(at - from, Vector3.up);
         }
 
         /// <summary>An aircraft with its nose along world z and its wings level: a command part for the fuselage,

@@ -32,7 +32,7 @@ namespace BrireRa
             get { Load(); return sheetDepth; }
         }
 
-        public static void Load()
+        private static void Load()
         {
             if (loaded) return;
             loaded = true;

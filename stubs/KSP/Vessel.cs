@@ -11,9 +11,7 @@ public struct Vector3d
     public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
     public double sqrMagnitude => x * x + y * y + z * z;
     public double magnitude => Math.Sqrt(sqrMagnitude);
-    public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
     public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
     public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
     public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
