@@ -62,6 +62,8 @@ namespace BrireRa
 
             foreach (var v in wanted)
             {
+                // A vessel destroyed since the pick gets no sheet.
+                if (v == null) continue;
                 RaymarchVapor sheet;
                 if (!drawn.TryGetValue(v, out sheet)) drawn[v] = sheet = new RaymarchVapor { Primary = false };
                 sheet.Request(v, Sunlight.Fraction(v), ModSettings.VaporScale, Mathf.Max(ModSettings.SheetDepth, 0.1f));

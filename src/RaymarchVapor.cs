@@ -364,9 +364,11 @@ namespace BrireRa
             float span = lastShapeAt - prevShapeAt;
             // Steps are in units of the interval between the two measurements: a lag of 0.1 s
             // after measurements 0.2 s apart gives 0.5, so half the last drift is added again.
-            // Under 0.02 s apart the rate is unreliable and nothing is carried.
+            // Under 0.02 s apart the rate is unreliable and nothing is carried. Past CarryMaxS
+            // the carry fades out over CarryBlendS, back to the measurement.
             float step = span > 0.02f
                 ? Mathf.Min(Time.time - lastShapeAt, CarryMaxS) / span
+                    * Mathf.Exp(-Mathf.Max(Time.time - lastShapeAt - CarryMaxS, 0f) / CarryBlendS)
                 : 0f;
             int n = 64; // stations of a wing shape
             var l = new float[n];
@@ -1100,6 +1102,8 @@ namespace BrireRa
             bool carry = lastShape != null && remeasuring && Math.Abs(lastShape.SemispanM - shape.SemispanM) < 0.05
                 && job.At - lastShapeAt < 0.6f;
             prevShape = carry ? lastShape : null;
+            // A shape measured without a carry replaces whatever carried shape was on show.
+            if (!carry) { carried = false; shownL = null; }
             prevShapeAt = lastShapeAt;
             lastShape = shape;
             lastShapeAt = job.At;

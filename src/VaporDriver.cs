@@ -456,9 +456,11 @@ namespace BrireRa
             }
 
             // Clearing the fields lets a second call do nothing, and the next visible Step
-            // recreates the material.
+            // recreates the material and writes its table and shape again.
             material = null;
             cube = null;
+            tableAltitude = double.NaN;
+            shapeWritten = false;
             Visible = false;
         }
     }

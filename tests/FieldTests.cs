@@ -53,6 +53,18 @@ namespace BrireRa.Tests
             else Assert.Equal(new double[6], state.BoundsMin.Concat(state.BoundsMax));
         }
 
+        [Fact]
+        public void TheShockReadsTheMachNormalToTheHalfChordLine()
+        {
+            TestWing.Build(out VaporAirframe airframe, out WingShape shape);
+            MoistAir air = MoistAir.FromAltitude(1000, 0.8, KspBaseline.OffsetK);
+            var flight = new VaporFlight { AirspeedMPerS = 0.8 * air.SoundMPerS, AngleOfAttackRad = 0.1 };
+            VaporField field = VaporFieldModel.Compute(airframe, flight, air, new VaporLook(), shape).Field;
+            double cos = Math.Cos(Aerodynamics.SweepAt(airframe, .5));
+            Assert.Equal(0.8 * cos, field.NormalMach, 9);
+            Assert.Equal(cos * cos, field.Cos2Sweep, 9);
+        }
+
         private static VaporState Fly(VaporAirframe airframe, WingShape shape, double humidity, double loadG, VaporState last)
         {
             MoistAir air = MoistAir.FromAltitude(1000, humidity, KspBaseline.OffsetK);

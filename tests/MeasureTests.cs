@@ -33,6 +33,10 @@ namespace BrireRa.Tests
             // Measured 0.4 m further aft, and the drift between the two measurements carried on.
             Assert.InRange(Root().r - lead, 0.42f, 1.0f);
             Assert.True(RaymarchVapor.CarriedM > 0f);
+            // The wings stay put: the carry fades and the vapor goes back to the measurement.
+            PlayerLoop.Run(1f, 0.02f);
+            Assert.True(RaymarchVapor.CarriedM < 0.004f);
+            Assert.InRange(Root().r - lead, 0.38f, 0.42f);
         }
 
         [Fact]

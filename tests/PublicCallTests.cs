@@ -61,6 +61,20 @@ namespace BrireRa.Tests
             Assert.True(trails[63].r > trails[0].r + 10f);
         }
 
+        [Fact]
+        public void ADestroyedDriverWritesItsTableAndShapeAgain()
+        {
+            var driver = Driver();
+            for (int i = 0; i < 60; i++) driver.Step(Pull(6f, false));
+            driver.Destroy(true);
+            // Same altitude, settings and shape: the next visible step recreates the material whole.
+            driver.Step(Pull(6f, false));
+            driver.Draw(Scene.Camera, 0);
+            var material = Assert.Single(Cubes()).material;
+            Assert.True(((Texture2D)material.GetTexture("_VaporShape")).GetPixels()[0].g > 0f);
+            Assert.Contains(((Texture2D)material.GetTexture("_VaporTable")).GetPixels(), texel => texel.r > 0f);
+        }
+
         [Theory]
         [InlineData(false, false)]
         [InlineData(true, true)]

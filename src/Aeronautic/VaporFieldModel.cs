@@ -1041,7 +1041,7 @@ namespace BrireRa.Aeronautic
             double speed = Math.Max(flight.AirspeedMPerS, .001), alpha = flight.AngleOfAttackRad, beta = flight.SideslipRad;
             double semi = shape.SemispanM, span = semi * 2;
             int n = 63;
-            double tipCosSweep = Math.Sqrt(Math.Cos(Aerodynamics.SweepAt(airframe, .5)));
+            double tipCosSweep = Math.Pow(Math.Cos(Aerodynamics.SweepAt(airframe, .5)), 2);
             double area = Aerodynamics.PlanformOf(airframe).AreaM2;
             double rhoInvLambda = air.DensityKgPerM3 / (8 * Math.PI * Math.PI * air.PressurePa);
             double spread = MoistCondensation.CondensingDeficit(air, MoistCondensation.Moistest(air, look.HumiditySpread));
