@@ -4,11 +4,11 @@ using BrireRa.Aeronautic;
 
 namespace BrireRa
 {
-    // KSP has no sideslip meter, but the field needs beta for its sigmoids and
-    // skin cooling lanes. Inside the wing atmosphere the surface air velocity is
-    // the flight airspeed vector, so velocity expressed around body x and z
-    // gives beta and alpha. Outside sensible atmosphere the vessel's own
-    // forward vector remains the best velocity proxy.
+    // KSP has no sideslip meter, but the field needs beta. Inside the
+    // atmosphere the surface air velocity is the flight airspeed vector, so
+    // velocity expressed around body x and z gives beta and alpha. Outside
+    // sensible atmosphere the vessel's own forward vector remains the best
+    // velocity proxy.
     public static class KspAngle
     {
         public static double Beta(Vessel v)
@@ -25,7 +25,7 @@ namespace BrireRa
                 }
             }
             catch { }
-            return PropagationBeta(v);
+            return ForwardBeta(v);
         }
 
         public static double InflowBeta(Vessel v)
@@ -37,7 +37,7 @@ namespace BrireRa
             return Math.Atan2(flow.x, -flow.y);
         }
 
-        public static double PropagationBeta(Vessel v)
+        public static double ForwardBeta(Vessel v)
         {
             Vector3d fwd =
                 v.ReferenceTransform.InverseTransformDirection(v.transform.up);

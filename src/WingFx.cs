@@ -2,10 +2,8 @@ using UnityEngine;
 
 namespace BrireRa
 {
-    // Purely visual. Unlike the student's WingFx (which measured draw cost on
-    // a VPN and cut 42 effects to 16), the 48-column surface and the alpha_T
-    // spanwise band simulations were requested as complete - nothing here
-    // reads sim stage state or adjusts cost.
+    // Purely visual: it holds the live instance and the gear flag, and
+    // measures or adjusts no draw cost.
     [KSPAddon(KSPAddon.Startup.Flight, false)]
     public class WingFx : MonoBehaviour
     {
