@@ -154,7 +154,7 @@ namespace BrireRa
             for (int i = 1; i < 64; i++)
             {
                 double width = shape.StationSpan(i) - shape.StationSpan(i - 1);
-                area += ((double)shape.ChordM[i - 1] + (double)shape.ChordM[i]) / 2.0 * width;
+                area += ((double)shape.ChordM[i - 1] + shape.ChordM[i]) / 2.0 * width;
                 span += width;
             }
             // Zero span falls back to a mean chord of 1 so the ratio below stays finite.

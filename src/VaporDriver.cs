@@ -334,7 +334,7 @@ namespace BrireRa
             material.WriteFrame(time, seed, stepScale, detail, MaxSteps, Effects);
             material.WritePixelStep(camera);
             // track the scene fog
-            material.Material.SetVector("_VaporFog", new Vector4((float)(RenderSettings.fog ? (int)RenderSettings.fogMode : 0),
+            material.Material.SetVector("_VaporFog", new Vector4(RenderSettings.fog ? (int)RenderSettings.fogMode : 0,
                 RenderSettings.fogDensity, RenderSettings.fogStartDistance, RenderSettings.fogEndDistance));
             // In linear color space the fog color is converted from gamma so it matches the
             // scene's fog.

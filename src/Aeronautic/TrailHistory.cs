@@ -71,7 +71,7 @@ namespace BrireRa.Aeronautic
             for (int step = 1; step <= steps; step++)
             {
                 Quat stepAttitude = last >= 0
-                    ? Quat.Slerp(attitudes[last], attitude, (double)step / (double)steps)
+                    ? Quat.Slerp(attitudes[last], attitude, (double)step / steps)
                     : attitude;
 
                 double dx, dy, dz;

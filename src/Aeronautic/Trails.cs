@@ -123,9 +123,9 @@ namespace BrireRa.Aeronautic
             int segment = System.Math.Min((int)System.Math.Floor(position), LastSegment);
             double t = position - segment;
             int i = segment * 3;
-            x = points[i] + ((double)points[i + 3] - (double)points[i]) * t;
-            y = points[i + 1] + ((double)points[i + 4] - (double)points[i + 1]) * t;
-            z = points[i + 2] + ((double)points[i + 5] - (double)points[i + 2]) * t;
+            x = points[i] + ((double)points[i + 3] - points[i]) * t;
+            y = points[i + 1] + ((double)points[i + 4] - points[i + 1]) * t;
+            z = points[i + 2] + ((double)points[i + 5] - points[i + 2]) * t;
         }
 
         /// <summary>

@@ -68,7 +68,7 @@ namespace BrireRa.Aeronautic {
             int right = Math.Min(index + 1, 63);
             // Clamping blend to 0..1 stops extrapolation. At s > 1, index is 63, so blend clips to
             // 1 and right is 63 too.
-            double blend = Math.Min(Math.Max((double)(s * 63 - index), 0), 1);
+            double blend = Math.Min(Math.Max(s * 63 - index, 0), 1);
             return new Station() {
                 LeadingM = LeadingM[index] + ((double)LeadingM[right] - LeadingM[index]) * blend,
                 ChordM = ChordM[index] + ((double)ChordM[right] - ChordM[index]) * blend,

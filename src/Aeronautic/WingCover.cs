@@ -1487,7 +1487,7 @@ namespace BrireRa.Aeronautic
                     {
                         break;
                     }
-                    double trailing = (double)shape.LeadingM[m] + (double)shape.ChordM[m];
+                    double trailing = (double)shape.LeadingM[m] + shape.ChordM[m];
                     shape.LeadingM[m] = (float)target;
                     // The trailing edge is kept, with a chord of at least TouchM.
                     shape.ChordM[m] = (float)Math.Max(trailing - target, TouchM);
@@ -1569,7 +1569,7 @@ namespace BrireRa.Aeronautic
                 // The smoothed edge may not pass the canard floor, unless the station already lay
                 // ahead of it.
                 double front = Math.Max(original[n] + (sum / weight - original[n]) * blend,
-                    Math.Min((double)original[n], SkinFloor(shape, span)));
+                    Math.Min(original[n], SkinFloor(shape, span)));
                 double top = SampleTop(front + 0.1, span);
                 bool bare = Math.Max(MeshRoof(front + 0.1, span), MeshRoof(front + 0.1, -span)) <= Empty;
                 // Moving back is always taken; moving forward needs covered roof 0.1 m behind the
@@ -1683,7 +1683,7 @@ namespace BrireRa.Aeronautic
                     mask[index] = 1.0f;
                     BodyMinX = Math.Min(BodyMinX, abscissa);
                     BodyMaxX = Math.Max(BodyMaxX, abscissa);
-                    BodyTopM = Math.Max(BodyTopM, (double)Top[index]);
+                    BodyTopM = Math.Max(BodyTopM, Top[index]);
                 }
             }
             // No covered cell fell in the body region, so Body stays null.
