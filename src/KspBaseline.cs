@@ -151,7 +151,7 @@ namespace BrireRa
             double span = 0.0;
             // 64 stations; area uses the trapezoid rule between neighbours, so the mean chord is
             // area over span.
-            for (int i = 1; i < 64; i++)
+            for (int i = 1; i < WingShape.Stations; i++)
             {
                 double width = shape.StationSpan(i) - shape.StationSpan(i - 1);
                 area += ((double)shape.ChordM[i - 1] + shape.ChordM[i]) / 2.0 * width;
@@ -159,7 +159,7 @@ namespace BrireRa
             }
             // Zero span falls back to a mean chord of 1 so the ratio below stays finite.
             double meanChord = span > 0.0 ? area / span : 1.0;
-            for (int i = 0; i < 64; i++)
+            for (int i = 0; i < WingShape.Stations; i++)
             {
                 double loading = LatticeLoading ? shape.Loading[i] : 1.0;
                 // Loading scales with (chord/mean)^ChordPower; a station at four times the mean

@@ -370,7 +370,7 @@ namespace BrireRa
                 ? Mathf.Min(Time.time - lastShapeAt, CarryMaxS) / span
                     * Mathf.Exp(-Mathf.Max(Time.time - lastShapeAt - CarryMaxS, 0f) / CarryBlendS)
                 : 0f;
-            int n = 64; // stations of a wing shape
+            int n = WingShape.Stations; // stations of a wing shape
             var l = new float[n];
             var c = new float[n];
             var m = new float[n];
@@ -520,7 +520,7 @@ namespace BrireRa
             this.steppedFrame = Time.frameCount;
 
             var input = Inputs();
-            driver.MaxSteps = VaporQuality.MaxSteps(3);
+            driver.MaxSteps = VaporQuality.MaxSteps(VaporQuality.Ultra);
             driver.Effects.TipVortices = false;
             driver.Effects.Cone = false;
             driver.Effects.Wing = true;

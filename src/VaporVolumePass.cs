@@ -38,7 +38,7 @@ namespace BrireRa
             bool protectRopes)
         {
             if (!Enabled) return false;
-            if (CompositeShader == null) CompositeShader = Shader.Find("WingtipVortex/VaporComposite");
+            if (CompositeShader == null) CompositeShader = Shader.Find(VaporShaders.CompositeName);
             if (CompositeShader == null || !CompositeShader.isSupported) return false;
             if (!passes.TryGetValue(camera, out var pass))
             {

@@ -239,7 +239,7 @@ namespace BrireRa.Aeronautic
         {
             // M² is floored at 1e-6 so a zero Mach does not divide by zero.
             double m2 = Math.Max(mach * mach, 1e-6);
-            const double gamma = 1.4;
+            const double gamma = Atmosphere.AirGamma;
             return 2.0 / (gamma * m2)
                 * (Math.Pow((2.0 + (gamma - 1.0) * m2) / (gamma + 1.0), gamma / (gamma - 1.0)) - 1.0);
         }

@@ -5,8 +5,8 @@ namespace BrireRa.Aeronautic
     /// </summary>
     public class EdgePath
     {
-        public float[] SpanM = new float[64];
-        public float[] SurfaceM = new float[64];
-        public float[] ReachM = new float[64];
+        public float[] SpanM = new float[WingShape.Stations];
+        public float[] SurfaceM = new float[WingShape.Stations];
+        public float[] ReachM = new float[WingShape.Stations];
     }
 }

@@ -132,7 +132,7 @@ namespace BrireRa.Aeronautic
                 SurfacePolygon p = outboard[i];
                 bool inside = true;
                 for (int v2 = 0; v2 < p.X.Length && inside; v2++)
-                    inside = p.X[v2] < la + lb * Math.Abs(p.Z[v2]) - 0.15;
+                    inside = p.X[v2] < la + lb * Math.Abs(p.Z[v2]) - CanardGapM;
                 if (inside) { bodies.Add(p); outboard.RemoveAt(i); }
             }
 
@@ -614,7 +614,7 @@ namespace BrireRa.Aeronautic
                 // empty row does not blank its window.
                 if (s < from || double.IsNaN(src[s])) { outer[s] = src[s]; continue; }
                 double cap = at(read, s);
-                for (int j = -4; j <= 4; j++)
+                for (int j = -PodStations; j <= PodStations; j++)
                 {
                     double neighbour = at(read, s + j);
                     if (!double.IsNaN(neighbour)) cap = min ? Math.Min(cap, neighbour) : Math.Max(cap, neighbour);

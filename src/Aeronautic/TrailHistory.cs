@@ -19,7 +19,7 @@ namespace BrireRa.Aeronautic
         /// </summary>
         private const double MaxStepS = 0.03333333333333333;
         private const int MaxSubsteps = 120;
-        private const int PointCount = 64;
+        private const int PointCount = TrailPaths.Points;
         private const double Epsilon = 1e-06;
 
         private readonly double[] px = new double[Capacity];

@@ -66,7 +66,7 @@ namespace BrireRa.Aeronautic
     /// </summary>
     public static class Trails
     {
-        private const int PointCount = 64;
+        private const int PointCount = TrailPaths.Points;
         private const int LastSegment = PointCount - 2;
         private const double RollupContraction = 0.21460183660255172;
 

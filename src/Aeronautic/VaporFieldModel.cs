@@ -382,7 +382,7 @@ namespace BrireRa.Aeronautic
                 // distance.
                 return f.EdgeRopeDeficit * SideLoading(f, sign * f.RopeSpanM)
                     * Smoothstep(0, 0.2, reach)
-                    * Math.Exp(-Math.Max(reach - 1, 0) / (f.EdgeRopeWalkM > 0 ? 0.06 : 0.2))
+                    * Math.Exp(-Math.Max(reach - 1, 0) / (f.EdgeRopeWalkM > 0 ? RopeBreak : RopeTrail))
                     * Math.Exp(-falloff);
             }
             // Circulation grows linearly along the edge and weakens by up to 30% as the burst
@@ -430,7 +430,7 @@ namespace BrireRa.Aeronautic
             f.RopeSlopeZ = 0;
             // Missing roof samples come back below −100, or as −10000 when there is no cover, and
             // are ignored.
-            double roof = shape.Cover != null ? shape.Cover.SampleRawRoof(f.EdgeApexM + f.RopeStartM, Math.Abs(f.RopeSpanM)) : -10000;
+            double roof = shape.Cover != null ? shape.Cover.SampleRawRoof(f.EdgeApexM + f.RopeStartM, Math.Abs(f.RopeSpanM)) : WingCover.Empty;
             if (roof > -100) surfaceM = Math.Min(surfaceM, roof);
             f.RopeHeightM = surfaceM + Math.Max(RopeLift * f.EdgeHeight * reachM, RopeClear * f.EdgeRopeM);
             if (shape.Cover == null) return;
@@ -547,7 +547,7 @@ namespace BrireRa.Aeronautic
             EdgePath path = new EdgePath();
             // The 64 samples must match the 64 used by EdgeAt, RopeWalk and the bound loops, which
             // index the path arrays directly.
-            int steps = 64; // same grid as the planform: no coarser
+            int steps = WingShape.Stations; // same grid as the planform: no coarser
 
             double root = rootM >= 0 ? rootM : shape.RootSpanM;
             double semi = Math.Max(shape.SemispanM - root, .001);
@@ -648,8 +648,8 @@ namespace BrireRa.Aeronautic
                 front *= 1 - 0.55
                     * (1 - g.Shape.Cover.CraftFlat) * (1 - Smoothstep(f.RootSpanM, f.RootSpanM + 0.8, span))
                     * (1 - Smoothstep(TailLoading, 0.55, xi));
-            double reachScale = front * 0.1 * f.ReachScale * Math.Min(chord, f.ReachChordM)
-                / Math.Max(Aerodynamics.CompressibilityBeta(mach), .4);
+            double reachScale = front * WingFieldHeight * f.ReachScale * Math.Min(chord, f.ReachChordM)
+                / Math.Max(Aerodynamics.CompressibilityBeta(mach), WingHeightMinBeta);
             if (covered) reachScale = RoundedRootReach(f, g.Shape.Cover.CraftFlat, span, xi, reachScale, g.Shape.Cover.BodyRadiusM);
 
             double dy = y - wingM;
@@ -674,11 +674,11 @@ namespace BrireRa.Aeronautic
                 double wing = reachScale * WingCover.ProfileTop(CappedDeficit(-0.7
                     * mach * mach * sonic, mach) / Math.Max(f.SaturationDeficit, 1E-09), true);
                 double baseY = g.Shape.Cover.Base(wingM, deck, wing, x, span,
-                    1.2 * front);
+                    WingCover.MaxRiseM * front);
                 // The base rises from the wing to the cover over the first 12% of the chord.
                 baseY = wingM + (baseY - wingM) * Smoothstep(0, 0.12, xi);
 
-                double wingRoof = Math.Max(wingM, Math.Min(g.Shape.Cover.SampleMantle(x, span), wingM + 1.2));
+                double wingRoof = Math.Max(wingM, Math.Min(g.Shape.Cover.SampleMantle(x, span), wingM + WingCover.MaxRiseM));
                 baseY += (wingRoof - baseY) * rootJoin;
 
                 double roofBlend = (1 - g.Shape.Cover.CraftFlat) * (1 - Smoothstep(f.RootSpanM - TailLoading, f.RootSpanM + 0.25, span));
@@ -721,10 +721,10 @@ namespace BrireRa.Aeronautic
             if (covered) strake += (1 - strake) * RoundedShoulder(g.Shape.Cover.CraftFlat, g.Shape.Cover.BodyRadiusM, f.RootSpanM, span, xi);
             // Both limits shrink for long chords. For example, a 4 m chord gives eddy 0.15 and
             // growth 0.25.
-            double eddy = Math.Min(.3, .6 / chord);
-            double growth = Math.Min(.45, 1 / chord);
-            double strengthScale = reachScale * Math.Min((xi + 0.03) / eddy, 1)
-                * (covered ? .35 + .65 * Smoothstep(0, growth, xi) : 1) * strake;
+            double eddy = Math.Min(NoseReachChords, NoseBuildM / chord);
+            double growth = Math.Min(FrontGrowth, FrontBuildM / chord);
+            double strengthScale = reachScale * Math.Min((xi + NoseRadius) / eddy, 1)
+                * (covered ? FrontShare + (1 - FrontShare) * Smoothstep(0, growth, xi) : 1) * strake;
             // Thinner near the root
             strengthScale *= 1 - 0.6
                 * (1 - Smoothstep(f.RootSpanM, f.RootSpanM + 1, span));
@@ -803,7 +803,7 @@ namespace BrireRa.Aeronautic
         /// <summary>the most deficit the local envelope admits (the deficit at the capped local Mach)</summary>
         public static double MostDeficit(double mach)
         {
-            double gamma = 1.4;
+            double gamma = Atmosphere.AirGamma;
             double half = (gamma - 1) / 2;
             // This is the isentropic pressure ratio between the flight Mach and MaxLocalMach, with
             // gamma 1.4 and exponent 3.5. At Mach equal to MaxLocalMach it gives 0, so any point
@@ -855,7 +855,7 @@ namespace BrireRa.Aeronautic
             double roof = cover.SampleTop(x, span);
             double baseY = cover.BodyBase(x, span);
             // A missing roof sample counts as nothing to stand on.
-            if (roof <= -10000) return 0;
+            if (roof <= WingCover.Empty) return 0;
             // The floor band only opens where the roof sits no more than 1 m above the wing's
             // middle line.
             double blend = roof <= g.Shape.At(span).MidM + 1 ? g.Field.BodyFloorBlendM : 0;
@@ -998,7 +998,7 @@ namespace BrireRa.Aeronautic
             double mach = f.NormalMach;
             double circulation = f.CanardSection * SideLoading(f, z);
             double blend = Smoothstep(0, 0.04, dy);
-            double strength = 0.7 * 0.1 * f.ReachScale * Math.Min(chord, f.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(mach), .4);
+            double strength = 0.7 * 0.1 * f.ReachScale * Math.Min(chord, f.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(mach), WingHeightMinBeta);
             if (g.Shape.Cover != null)
             {
                 double cap = NormalCoefficient(0.1, circulation, KspCanardThickness, f, mach);
@@ -1075,7 +1075,7 @@ namespace BrireRa.Aeronautic
                 double plate = shape.At(shape.RootSpanM).LeadingM, start = plate;
                 // The innermost station in the search is the one with the most forward leading
                 // edge.
-                for (int i = 0; i < 64; i++)
+                for (int i = 0; i < WingShape.Stations; i++)
                 {
                     double outboard = shape.StationSpan(i);
                     if (outboard < shape.InnerSpanM || outboard > shape.RootSpanM) continue;
@@ -1083,12 +1083,12 @@ namespace BrireRa.Aeronautic
                     {
                         double raw = shape.Cover.SampleRawRoof(shape.LeadingM[i] + 0.2, outboard);
                         if (outboard < 0.75 * bin || shape.Canard != null || shape.Cover.CraftFlat < .5
-                            || raw <= -10000 || raw > shape.MidM[i] + 0.45) continue;
+                            || raw <= WingCover.Empty || raw > shape.MidM[i] + 0.45) continue;
                     }
                     if (shape.LeadingM[i] < start) { start = shape.LeadingM[i]; coverInnerM = outboard; }
                 }
                 // Too little gained: keep the root
-                if (plate - start < 0.3) coverInnerM = shape.RootSpanM;
+                if (plate - start < LerxMinM) coverInnerM = shape.RootSpanM;
             }
             double root = shape.At(coverInnerM).LeadingM;
             double rootAtCraft = coverInnerM < shape.RootSpanM ? shape.At(shape.RootSpanM).LeadingM : root;
@@ -1108,7 +1108,7 @@ namespace BrireRa.Aeronautic
                     if (rope.LeadingM[i] < bite) { bite = rope.LeadingM[i]; coverInnerM = actual; phase = true; }
                 }
                 // A start found well outboard of a covered root falls back to that root
-                if (phase && firstInnerM < shape.RootSpanM && coverInnerM > shape.RootSpanM + 0.4) { coverInnerM = firstInnerM; root = firstRoot; }
+                if (phase && firstInnerM < shape.RootSpanM && coverInnerM > shape.RootSpanM + LerxJumpM) { coverInnerM = firstInnerM; root = firstRoot; }
                 else if (phase) root = bite;
             }
             double edgeLength = Math.Max(rope.LeadingM[n] - root, 0);
@@ -1181,9 +1181,9 @@ namespace BrireRa.Aeronautic
             field.StrakeEndM = rootAtCraft;
             // A raised forebody ahead of the root holds the sheet back behind it
             field.ForeEnabled = 0;
-            if (shape.Canard == null && shape.Cover != null && shape.Cover.RawTop != null && rootAtCraft - strakeApexM > 0.3)
+            if (shape.Canard == null && shape.Cover != null && shape.Cover.RawTop != null && rootAtCraft - strakeApexM > LerxMinM)
             {
-                double foreworkMax = -10000, foreStart = strakeApexM - (rootAtCraft - strakeApexM) * 0.5;
+                double foreworkMax = WingCover.Empty, foreStart = strakeApexM - (rootAtCraft - strakeApexM) * 0.5;
                 for (int o = 0; o <= 24; o++) foreworkMax = Math.Max(foreworkMax, shape.Cover.SampleRawRoof(foreStart + (rootAtCraft - foreStart) * o / 24, 0));
                 double rootMax = shape.At(shape.RootSpanM).MidM;
                 // A forebody counts only when its roof rises 0.3 m or more above the wing root.
@@ -1218,10 +1218,10 @@ namespace BrireRa.Aeronautic
             double seated = Smoothstep(15 * Degree, 35 * Degree, flowAlphaRd);
             field.EdgeRopeLengthM = field.EdgeRopeM <= 0 ? 0
                 : field.EdgeRopeWalkM > 0 ? 0.98 * field.EdgeRopeWalkM
-                : RopeChords * shape.At(shape.RootSpanM).ChordM * (1 - 0.4 * seated);
-            field.EdgeRopeFlare = Math.Tan(Math.Min(.5 * Math.Max(flowAlphaRd, 0), RopeFlareDeg * Degree));
+                : RopeChords * shape.At(shape.RootSpanM).ChordM * (1 - RopeBurstShare * seated);
+            field.EdgeRopeFlare = Math.Tan(Math.Min(RopeFlareShare * Math.Max(flowAlphaRd, 0), RopeFlareDeg * Degree));
             field.EdgeTrailM = Math.Max(edgeLength * 0.6,
-                field.EdgeRopeM > 0 ? field.EdgeRopeWalkM + 4 * (field.EdgeRopeWalkM > 0 ? 0.06 : 0.2) * field.EdgeRopeLengthM - edgeLength : 0);
+                field.EdgeRopeM > 0 ? field.EdgeRopeWalkM + 4 * (field.EdgeRopeWalkM > 0 ? RopeBreak : RopeTrail) * field.EdgeRopeLengthM - edgeLength : 0);
             field.WingBoundM = 0;
             // Evaporation length grows with the square of the droplet size. Droplets twice the
             // reference size last four times as far.
@@ -1272,7 +1272,7 @@ namespace BrireRa.Aeronautic
             double floorMinX = double.PositiveInfinity, floorMaxX = double.NegativeInfinity;
             double floorMinY = double.PositiveInfinity, floorMaxY = double.NegativeInfinity;
             double floorMaxChord = 0;
-            for (int i = 0; i < 64; i++)
+            for (int i = 0; i < WingShape.Stations; i++)
             {
                 if (shape.StationSpan(i + 1) < field.InnerSpanM) continue;
                 double chord = shape.ChordM[i], thickness = shape.Thickness[i] * chord * 0.5;
@@ -1394,7 +1394,7 @@ namespace BrireRa.Aeronautic
             // Infinite floorMinX means no station lay outboard of the inner span.
             if (boundFloor < 1 && worst > boundFloor && !double.IsInfinity(floorMinX) && !double.IsNaN(floorMinX))
             {
-                double steep = 0.1 * field.ReachScale * Math.Min(floorMaxChord, field.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), .4);
+                double steep = WingFieldHeight * field.ReachScale * Math.Min(floorMaxChord, field.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), WingHeightMinBeta);
                 field.WingBoundM = steep * WingCover.ProfileTop(worst / boundFloor, shape.Cover != null) * 1.1 + 0.05;
                 Union(ref phased, boundMin, boundMax,
                     floorMinX - 0.05 * floorMaxChord - (shape.Cover != null ? shape.Cover.FrontM : 0),
@@ -1411,20 +1411,20 @@ namespace BrireRa.Aeronautic
                 double peakDeficit = CappedDeficit(-0.7 * field.NormalMach * field.NormalMach * coefficient, field.NormalMach);
                 if (boundFloor < 1 && peakDeficit > boundFloor)
                 {
-                    double steep = 0.7 * 0.1 * field.ReachScale * Math.Min(Math.Max(field.CanardRootChordM, field.CanardTipChordM), field.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), .4);
+                    double steep = 0.7 * WingFieldHeight * field.ReachScale * Math.Min(Math.Max(field.CanardRootChordM, field.CanardTipChordM), field.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), WingHeightMinBeta);
                     field.CanardBoundM = steep * WingCover.ProfileTop(peakDeficit / boundFloor, true) * 1.1 + 0.05;
                     double front = Math.Min(field.CanardRootLeadingM, field.CanardTipLeadingM);
                     double back = Math.Max(field.CanardRootLeadingM + field.CanardRootChordM, field.CanardTipLeadingM + field.CanardTipChordM);
-                    for (int i = 0; i < 64; i++)
+                    for (int i = 0; i < WingShape.Stations; i++)
                     {
-                        if (shape.StationSpan(i) <= field.CanardSemispanM + 1.2)
+                        if (shape.StationSpan(i) <= field.CanardSemispanM + CanardWakeMarginM)
                             back = Math.Max(back, shape.LeadingM[i]);
                     }
                     double ramp = shape.Cover != null ? 1.2 : 0;
                     double low = Math.Min(field.CanardRootHeightM, field.CanardTipHeightM) - 0.1;
                     double upper = Math.Max(field.CanardRootHeightM, field.CanardTipHeightM) + 0.2 * field.CanardRootChordM;
-                    Union(ref phased, boundMin, boundMax, front - 0.05, low, -field.CanardSemispanM - 1.2,
-                        back + 0.1 + 1.2 + WingCover.FlowLean * (field.CanardBoundM + ramp), upper + field.CanardBoundM + ramp, field.CanardSemispanM + 1.2);
+                    Union(ref phased, boundMin, boundMax, front - 0.05, low, -field.CanardSemispanM - CanardWakeMarginM,
+                        back + 0.1 + CanardWakeMarginM + WingCover.FlowLean * (field.CanardBoundM + ramp), upper + field.CanardBoundM + ramp, field.CanardSemispanM + CanardWakeMarginM);
                 }
             }
 
@@ -1440,7 +1440,7 @@ namespace BrireRa.Aeronautic
                 double sampleX = rootStationB.LeadingM + 0.1 * rootStationB.ChordM;
                 double sampleY = rootStationB.MidM + 2 * rootStationB.Thickness * rootStationB.ChordM * 0.09 + 0.001;
                 double chordScope = field.ReachChordM / (1 + (WingCover.ReachGrowth - 1) * field.BodyCover);
-                field.BodyReachM = WingCover.BodyReach * 0.1 * field.ReachScale * Math.Min(rootStationB.ChordM, chordScope) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), .4);
+                field.BodyReachM = WingCover.BodyReach * WingFieldHeight * field.ReachScale * Math.Min(rootStationB.ChordM, chordScope) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), WingHeightMinBeta);
                 field.BodyDeficitAtSurface = WingCover.BodyStrength * WingDeficit(state, sampleX, sampleY, shape.RootSpanM) * field.BodyCover * cover.CraftFlat;
                 if (boundFloor < 1 && field.BodyDeficitAtSurface > boundFloor)
                 {
@@ -1458,12 +1458,12 @@ namespace BrireRa.Aeronautic
             // The body's shock cone: slender-body strength below the critical
             // Mach, the shock moving aft through the transonic range
             double ratio = airframe.FuselageRadiusM / field.BodyLengthM;
-            double slender = ratio > 0 ? 4 * ratio * ratio * Math.Log(1 / ratio) : 0;
+            double slender = ratio > 0 ? ConeStrengthFactor * ratio * ratio * Math.Log(1 / ratio) : 0;
             double critical = BodyCriticalMach(slender, ratio);
             double mach = flightState.Mach;
-            double growth = Smoothstep(critical, critical + 0.03, mach);
+            double growth = Smoothstep(critical, critical + PocketGrowth, mach);
             field.ConeStrength = ConeStrengthAt(slender, ratio, mach, growth);
-            field.ConeShockWidth = 0.3 - 0.29 * growth;
+            field.ConeShockWidth = ConeRecompression - (ConeRecompression - ConeShockThickness) * growth;
             field.ConeShock = ConeShockSubsonic + (ConeShockSonic - ConeShockSubsonic) * Smoothstep(critical, 1.01, mach)
                 + (ConeShockSupersonic - ConeShockSonic) * Smoothstep(1, 1.06, mach);
             double conePeak = 0;
@@ -1534,7 +1534,7 @@ namespace BrireRa.Aeronautic
                 WingBeta = normalBeta,
                 WingKt = mach * mach / (2 * (1 + normalBeta)),
                 WingCap = MostDeficit(mach),
-                WingReach = 0.1 * f.ReachScale / Math.Max(normalBeta, .4),
+                WingReach = WingFieldHeight * f.ReachScale / Math.Max(normalBeta, WingHeightMinBeta),
                 WingTravel = ShockTravel * Smoothstep(.75, 1, mach),
                 WingSupersonic = mach >= 1 ? 1 : 0,
                 ConeScale = 0.7 * body * body,

@@ -316,11 +316,11 @@ namespace BrireRa.Aeronautic
         /// The pixel buffers are reused across uploads so the per-frame writes allocate nothing.
         /// Their sizes must match the texture sizes set in the constructor.
         /// </summary>
-        private readonly Color[] tablePixels = new Color[128];
+        private readonly Color[] tablePixels = new Color[MoistCondensation.Texels];
 
-        private readonly Color[] shapePixels = new Color[64 * 3];
+        private readonly Color[] shapePixels = new Color[WingShape.Stations * 3];
 
-        private readonly Color[] trailPixels = new Color[64 * 4];
+        private readonly Color[] trailPixels = new Color[TrailPaths.Points * 4];
 
         /// <summary>
         /// Creates the material and its reusable textures.
@@ -330,9 +330,9 @@ namespace BrireRa.Aeronautic
             // The textures are bound to the material once here. Later uploads refill them in place
             // with Apply, so they are never bound again.
             Material = new Material(shader) { name = "WingVapor" };
-            table = NewTexture(128, 1, "WingVaporCondensation");
-            shape = NewTexture(64, 3, "WingVaporShape");
-            trails = NewTexture(64, 4, "WingVaporTrails");
+            table = NewTexture(MoistCondensation.Texels, 1, "WingVaporCondensation");
+            shape = NewTexture(WingShape.Stations, 3, "WingVaporShape");
+            trails = NewTexture(TrailPaths.Points, 4, "WingVaporTrails");
             // Point filtering keeps each vortex row and each station from blending with its
             // neighbours, which bilinear sampling would do between rows.
             trails.filterMode = FilterMode.Point;
@@ -374,7 +374,7 @@ namespace BrireRa.Aeronautic
         /// </summary>
         public void WriteShape(WingShape wing, EdgePath path)
         {
-            int stations = 64;
+            int stations = WingShape.Stations;
             for (int index = 0; index < stations; index++)
             {
                 // Every wing array must hold at least 64 entries. Row 0 carries the planform.
@@ -432,7 +432,7 @@ namespace BrireRa.Aeronautic
         /// </summary>
         public void WriteTrails(TrailPaths wing, TrailPaths second)
         {
-            int stations = 64;
+            int stations = TrailPaths.Points;
             for (int vortex = 0; vortex < 4; vortex++)
             {
                 // Rows 0 and 1 hold the main wing's positive and negative side vortices, and rows

@@ -878,8 +878,8 @@ namespace BrireRa.Aeronautic
             List<double> markX = new List<double>();
             List<double> markZ = new List<double>();
             // The wing shape is treated as 64 stations throughout.
-            bool[] found = new bool[64];
-            for (int n = 0; n < 64; n++)
+            bool[] found = new bool[WingShape.Stations];
+            for (int n = 0; n < WingShape.Stations; n++)
             {
                 double target = shape.StationSpan(n);
                 if (target >= shape.SemispanM)
@@ -1001,7 +1001,7 @@ namespace BrireRa.Aeronautic
         // to the later of the two.
         private static void FillNotches(WingShape shape)
         {
-            int count = 64;
+            int count = WingShape.Stations;
             // Neighbours are read from the edges before this pass, so a station pulled forward
             // does not pull its neighbours on in turn.
             double[] run = new double[count];
@@ -1053,7 +1053,7 @@ namespace BrireRa.Aeronautic
                 return;
             }
             int root = -1;
-            for (int n = 0; n < 64; n++)
+            for (int n = 0; n < WingShape.Stations; n++)
             {
                 if (shape.StationSpan(n) >= shape.InnerSpanM)
                 {
@@ -1070,7 +1070,7 @@ namespace BrireRa.Aeronautic
             double forward = shape.LeadingM[root];
             // The root takes the foremost edge among stations within NarrowM outboard of the inner
             // span.
-            for (int n = root; n < 64
+            for (int n = root; n < WingShape.Stations
                 && shape.StationSpan(n) <= shape.InnerSpanM + NarrowM; n++)
             {
                 forward = Math.Min(forward, shape.LeadingM[n]);
@@ -1158,7 +1158,7 @@ namespace BrireRa.Aeronautic
         // mid height.
         private void BridgeSkin(WingShape shape)
         {
-            int count = 64;
+            int count = WingShape.Stations;
             double[] run = new double[count];
             for (int n = 0; n < count; n++)
             {
@@ -1217,7 +1217,7 @@ namespace BrireRa.Aeronautic
             {
                 return;
             }
-            for (int n = 0; n < 64; n++)
+            for (int n = 0; n < WingShape.Stations; n++)
             {
                 double range = shape.StationSpan(n);
                 // Stations inside 45 % of the body radius lie over the body and are left alone.
@@ -1310,7 +1310,7 @@ namespace BrireRa.Aeronautic
             {
                 return;
             }
-            for (int n = 0; n < 64; n++)
+            for (int n = 0; n < WingShape.Stations; n++)
             {
                 double range = shape.StationSpan(n);
                 // Stations from 45 % of the body radius out to SpikeM beyond the root.
@@ -1450,7 +1450,7 @@ namespace BrireRa.Aeronautic
         // edge's line while the mesh ahead of them is mostly empty.
         private void SeatStep(WingShape shape)
         {
-            int count = 64;
+            int count = WingShape.Stations;
             for (int n = 1; n + 2 < count; n++)
             {
                 // Only a step of StepM or more between station n and n + 1 is treated.
@@ -1507,8 +1507,8 @@ namespace BrireRa.Aeronautic
             // SourceShape exists only once BuildBodyCore has run, which the call above ensures.
             if (SourceShape != null)
             {
-                SourceExposed = new bool[64];
-                for (int n = 0; n < 64; n++)
+                SourceExposed = new bool[WingShape.Stations];
+                for (int n = 0; n < WingShape.Stations; n++)
                 {
                     double span = shape.StationSpan(n);
                     // Exposure is judged on the edges as they stood before the forebody join and
@@ -1535,7 +1535,7 @@ namespace BrireRa.Aeronautic
             // Neighbours are averaged from the edges before this pass, so smoothing doesn't
             // compound across stations.
             float[] original = (float[])shape.LeadingM.Clone();
-            for (int n = 0; n < 64; n++)
+            for (int n = 0; n < WingShape.Stations; n++)
             {
                 double span = shape.StationSpan(n);
                 if (span >= reach)
@@ -1544,7 +1544,7 @@ namespace BrireRa.Aeronautic
                 }
                 double sum = 0.0;
                 double weight = 0.0;
-                for (int m = 0; m < 64; m++)
+                for (int m = 0; m < WingShape.Stations; m++)
                 {
                     double other = shape.StationSpan(m);
                     double k = (other - span) / width;
@@ -1723,7 +1723,7 @@ namespace BrireRa.Aeronautic
             // edge from the first body cell ahead of it.
             if (shape.Canard == null)
             {
-                for (int n = 0; n < 64; n++)
+                for (int n = 0; n < WingShape.Stations; n++)
                 {
                     double range = shape.StationSpan(n);
                     if (range < 0.6 * bodyRadius || range >= bodySpan)
@@ -1785,7 +1785,7 @@ namespace BrireRa.Aeronautic
             double reach = Math.Min(halfWidth, 2.0) * share;
             // Clearance above the mid height, half the half-width, kept between 0.6 and 1 m.
             double clearance = Math.Min(1.0, Math.Max(0.6, halfWidth * 0.5));
-            for (int n = 0; n < 64; n++)
+            for (int n = 0; n < WingShape.Stations; n++)
             {
                 double span = shape.StationSpan(n);
                 if (span >= halfWidth)

@@ -85,7 +85,7 @@ namespace BrireRa.Aeronautic
         /// 1e-6 m is one micrometre.
         /// </summary>
         public double DropletRadiusM = 1e-6;
-        public double HumiditySpread = 0.06;
+        public double HumiditySpread = MoistCondensation.DefaultHumiditySpread;
         public double EddyM = 0.6;
         /// <summary>
         /// 1/60 s, about 0.0167, matches one frame at 60 per second.
