@@ -143,9 +143,9 @@ namespace BrireRa.Aeronautic
             double top = Empty;
             foreach (int n in set)
             {
-                double px = sourceTriangles[n], py = sourceTriangles[n + 2];
-                double ax = sourceTriangles[n + 3] - px, az = sourceTriangles[n + 5] - py;
-                double bx = sourceTriangles[n + 6] - px, bz = sourceTriangles[n + 8] - py;
+                double px = sourceTriangles[n], pz = sourceTriangles[n + 2];
+                double ax = sourceTriangles[n + 3] - px, az = sourceTriangles[n + 5] - pz;
+                double bx = sourceTriangles[n + 6] - px, bz = sourceTriangles[n + 8] - pz;
                 double det = ax * bz - az * bx;
                 // Triangles that are edge-on from above have no plan area and cannot carry a roof
                 // height.
@@ -156,8 +156,8 @@ namespace BrireRa.Aeronautic
                 // b and c are the barycentric weights of the second and third corners in plan; the
                 // small negative tolerance keeps points on shared edges from falling between two
                 // triangles.
-                double b = ((x - px) * bz - (z - py) * bx) / det;
-                double c = (ax * (z - py) - az * (x - px)) / det;
+                double b = ((x - px) * bz - (z - pz) * bx) / det;
+                double c = (ax * (z - pz) - az * (x - px)) / det;
                 if (b < -1e-7 || c < -1e-7 || b + c > 1.0000001)
                 {
                     continue;
@@ -339,12 +339,12 @@ namespace BrireRa.Aeronautic
             int width = (int)Math.Ceiling((maxX - minX) / cell) + 2;
             int height = (int)Math.Ceiling((maxZ - minZ) / cell) + 2;
             float[] peak = new float[width * height], floor = new float[width * height];
-            float[] topPeak = new float[width * height];
+            float[] negatedLow = new float[width * height];
             for (int i = 0; i < peak.Length; i++)
             {
                 // Negative infinity marks cells no triangle or part covers; Raster keeps the
                 // maximum, so any real height replaces it.
-                peak[i] = floor[i] = topPeak[i] = float.NegativeInfinity;
+                peak[i] = floor[i] = negatedLow[i] = float.NegativeInfinity;
             }
             for (int n = 0; n + 8 < triangles.Length; n += 9)
             {
@@ -353,8 +353,8 @@ namespace BrireRa.Aeronautic
                     triangles[n + 3], triangles[n + 4], triangles[n + 5],
                     triangles[n + 6], triangles[n + 7], triangles[n + 8]);
                 // The same triangles with heights negated, so this grid holds the negated lowest
-                // mesh height per cell; peak plus topPeak is then the mesh's vertical depth there.
-                Raster(topPeak, width, height, originX, originZ, cell,
+                // mesh height per cell; peak plus negatedLow is then the mesh's vertical depth there.
+                Raster(negatedLow, width, height, originX, originZ, cell,
                     triangles[n], -triangles[n + 1], triangles[n + 2],
                     triangles[n + 3], -triangles[n + 4], triangles[n + 5],
                     triangles[n + 6], -triangles[n + 7], triangles[n + 8]);
@@ -383,7 +383,7 @@ namespace BrireRa.Aeronautic
             // The surface level is the median roof where the mesh lies on
             // the parts' sheets; roofs standing clear of them within the
             // root span decide how round the craft is.
-            List<double> ends = new List<double>(), levels = new List<double>();
+            List<double> sheetRoofs = new List<double>(), levels = new List<double>();
             // At least one cell wide, so a zero or tiny root span still samples the centreline
             // row.
             double rootAbs = Math.Max(rootSpanM, cell);
@@ -397,12 +397,12 @@ namespace BrireRa.Aeronautic
                 // the part sheet.
                 if (peak[i] <= floor[i] + TopToleranceM)
                 {
-                    ends.Add(peak[i]);
+                    sheetRoofs.Add(peak[i]);
                 }
             }
             // With no such cells Median returns 0, so the levels below are then measured from
             // zero.
-            double surfaceEnd = Median(ends);
+            double surfaceLevel = Median(sheetRoofs);
             for (int v = 0; v < height; v++)
             {
                 // Only rows within the root span on either side of the centerline judge how round
@@ -425,33 +425,33 @@ namespace BrireRa.Aeronautic
                     {
                         continue;
                     }
-                    levels.Add(peak[i] - surfaceEnd);
+                    levels.Add(peak[i] - surfaceLevel);
                 }
             }
             // Median height above surface mapped linearly between FlatCraftM and RoundCraftM and
             // clamped to 0..1: with 0.42 and 0.47, a median of 0.445 gives 0.5.
-            double craft = levels.Count == 0 ? 0.0
+            double roundness = levels.Count == 0 ? 0.0
                 : Math.Min(Math.Max((Median(levels) - FlatCraftM) / (RoundCraftM - FlatCraftM), 0.0), 1.0);
-            // One minus the smoothstep of craft: 1 for flat craft, 0 for round ones, 0.5 at craft
-            // 0.5. With no level cells the craft counts as fully flat.
-            double reach = levels.Count == 0 ? 1.0 : 1.0 - craft * craft * (3.0 - 2.0 * craft);
+            // One minus the smoothstep of roundness: 1 for flat craft, 0 for round ones, 0.5 at
+            // roundness 0.5. With no level cells the craft counts as fully flat.
+            double flatness = levels.Count == 0 ? 1.0 : 1.0 - roundness * roundness * (3.0 - 2.0 * roundness);
             // Radius in cells for opening, never below one: with 0.1 m cells, NarrowM gives 6.
             int radius = Math.Max(1, (int)Math.Round(NarrowM / cell));
             // An unopened copy of the roof; it is the one stored as RawTop below.
-            float[] mantle = (float[])peak.Clone();
-            float[] body = (float[])peak.Clone();
+            float[] rawPeak = (float[])peak.Clone();
+            float[] mantlePeak = (float[])peak.Clone();
             // Opening then dilating removes features thinner than MantleThinM and spreads the rest
             // by MantleSpreadM; this becomes the mantle.
-            Open(body, width, height, Math.Max(1, (int)Math.Round(MantleThinM / cell)));
-            Dilate(body, width, height, Math.Max(1, (int)Math.Round(MantleSpreadM / cell)));
+            Open(mantlePeak, width, height, Math.Max(1, (int)Math.Round(MantleThinM / cell)));
+            Dilate(mantlePeak, width, height, Math.Max(1, (int)Math.Round(MantleSpreadM / cell)));
             // A lighter opening used only to decide which cells are wing, so grilles and thin
             // fittings on a sheet don't hide it.
             float[] grille = (float[])peak.Clone();
             Open(grille, width, height, Math.Max(1, (int)Math.Round(GrilleM / cell)));
-            // peak and topPeak are opened only after the copies above are taken, so those copies
+            // peak and negatedLow are opened only after the copies above are taken, so those copies
             // keep the features this removes.
             Open(peak, width, height, radius);
-            Open(topPeak, width, height, radius);
+            Open(negatedLow, width, height, radius);
             // The column with the largest cross-section within the root
             // span sizes the body: its area gives the radius, its
             // area-weighted middle the height.
@@ -467,17 +467,17 @@ namespace BrireRa.Aeronautic
                     }
                     int i = v * width + u;
                     if (float.IsNegativeInfinity(peak[i])
-                        || float.IsNegativeInfinity(topPeak[i]))
+                        || float.IsNegativeInfinity(negatedLow[i]))
                     {
                         continue;
                     }
                     // Depth is highest minus lowest mesh height; cells where the two cross are
                     // counted as zero depth rather than negative.
-                    double d = Math.Max(peak[i] + topPeak[i], 0.0f);
+                    double d = Math.Max(peak[i] + negatedLow[i], 0.0f);
                     areaM2 += d * cell;
-                    // (peak - topPeak) / 2 is the midpoint between the highest and lowest surface,
+                    // (peak - negatedLow) / 2 is the midpoint between the highest and lowest surface,
                     // so moment / area gives the area-weighted middle height of the column.
-                    moment += d * cell * (peak[i] - topPeak[i]) / 2.0;
+                    moment += d * cell * (peak[i] - negatedLow[i]) / 2.0;
                 }
                 if (areaM2 > rootAreaM2)
                 {
@@ -487,20 +487,20 @@ namespace BrireRa.Aeronautic
             }
             // The half-grid needs rows out to the farthest side of the mesh; one extra row covers
             // the cell that straddles it.
-            int levelEnd = (int)Math.Ceiling(Math.Max(-minZ, maxZ) / cell) + 1;
-            float[] plan = new float[width * levelEnd];
-            float[] roof = new float[width * levelEnd];
-            float[] rawRoof = new float[width * levelEnd];
-            float[] mantleRoof = new float[width * levelEnd];
-            for (int d = 0; d < levelEnd; d++)
+            int halfRows = (int)Math.Ceiling(Math.Max(-minZ, maxZ) / cell) + 1;
+            float[] plan = new float[width * halfRows];
+            float[] roof = new float[width * halfRows];
+            float[] rawRoof = new float[width * halfRows];
+            float[] mantleRoof = new float[width * halfRows];
+            for (int d = 0; d < halfRows; d++)
             {
                 // Each half-grid row is a span distance from the centerline; both signed rows (s =
                 // -1 and +1) fold into it.
                 double span = (d + 0.5) * cell;
                 for (int u = 0; u < width; u++)
                 {
-                    float has = 0.0f;
-                    float topA = Empty, topB = Empty, topC = Empty;
+                    float coverage = 0.0f;
+                    float roofMax = Empty, rawMax = Empty, mantleMax = Empty;
                     for (int s = -1; s <= 1; s += 2)
                     {
                         // Rows past either side of the full grid are skipped, so a one-sided reach
@@ -517,43 +517,43 @@ namespace BrireRa.Aeronautic
                         if (!float.IsNegativeInfinity(floor[i])
                             && grille[i] <= floor[i] + NarrowM)
                         {
-                            has += 0.5f;
+                            coverage += 0.5f;
                         }
                         if (!float.IsNegativeInfinity(peak[i]))
                         {
-                            topA = Math.Max(topA, peak[i]);
+                            roofMax = Math.Max(roofMax, peak[i]);
                         }
-                        if (!float.IsNegativeInfinity(mantle[i]))
+                        if (!float.IsNegativeInfinity(rawPeak[i]))
                         {
-                            topB = Math.Max(topB, mantle[i]);
+                            rawMax = Math.Max(rawMax, rawPeak[i]);
                         }
-                        if (!float.IsNegativeInfinity(body[i]))
+                        if (!float.IsNegativeInfinity(mantlePeak[i]))
                         {
-                            topC = Math.Max(topC, body[i]);
+                            mantleMax = Math.Max(mantleMax, mantlePeak[i]);
                         }
                     }
-                    plan[d * width + u] = has;
-                    roof[d * width + u] = topA;
-                    rawRoof[d * width + u] = topB;
-                    mantleRoof[d * width + u] = topC;
+                    plan[d * width + u] = coverage;
+                    roof[d * width + u] = roofMax;
+                    rawRoof[d * width + u] = rawMax;
+                    mantleRoof[d * width + u] = mantleMax;
                 }
             }
             // Runs before blurring so filled holes blur with the rest of the wing.
-            FillHoles(plan, width, levelEnd, cell);
+            FillHoles(plan, width, halfRows, cell);
             WingCover cover = new WingCover
             {
                 Parts = parts,
                 OriginX = originX,
                 CellM = cell,
                 Width = width,
-                Height = levelEnd,
+                Height = halfRows,
                 Wing = plan,
                 Top = roof,
                 RawTop = rawRoof,
                 Mantle = mantleRoof,
                 BodyRadiusM = Math.Sqrt(rootAreaM2 / Math.PI),
                 BodyHeightM = rootMidM,
-                CraftFlat = reach,
+                CraftFlat = flatness,
                 sourceTriangles = triangles,
             };
             // Blurring softens both the wing coverage and the roof before any sampling.
@@ -824,17 +824,17 @@ namespace BrireRa.Aeronautic
                     {
                         continue;
                     }
-                    WingShape.Station answer = shape.At(nextSpan);
+                    WingShape.Station station = shape.At(nextSpan);
                     double nextAbscissa = OriginX + (nu + 0.5) * CellM;
                     // Growth stays ahead of the station's leading edge and no more than
                     // TopToleranceM above its mid height.
-                    if (nextAbscissa >= answer.LeadingM
-                        || RawTop[next] - answer.MidM > TopToleranceM)
+                    if (nextAbscissa >= station.LeadingM
+                        || RawTop[next] - station.MidM > TopToleranceM)
                     {
                         continue;
                     }
                     extended[next] = true;
-                    FrontM = Math.Max(FrontM, answer.LeadingM - nextAbscissa);
+                    FrontM = Math.Max(FrontM, station.LeadingM - nextAbscissa);
                     from.Enqueue(next);
                 }
             }
@@ -875,19 +875,19 @@ namespace BrireRa.Aeronautic
             {
                 return;
             }
-            List<double> markX = new List<double>();
-            List<double> markZ = new List<double>();
+            List<double> foreEnds = new List<double>();
+            List<double> aftEnds = new List<double>();
             // The wing shape is treated as 64 stations throughout.
             bool[] found = new bool[WingShape.Stations];
             for (int n = 0; n < WingShape.Stations; n++)
             {
-                double target = shape.StationSpan(n);
-                if (target >= shape.SemispanM)
+                double span = shape.StationSpan(n);
+                if (span >= shape.SemispanM)
                 {
                     continue;
                 }
-                markX.Clear();
-                markZ.Clear();
+                foreEnds.Clear();
+                aftEnds.Clear();
                 foreach (SurfacePolygon part in Parts)
                 {
                     if (part.NormalY < 0.5 || part.X.Length < 3)
@@ -897,12 +897,12 @@ namespace BrireRa.Aeronautic
                     for (int side = -1; side <= 1; side += 2)
                     {
                         double lo, hi;
-                        // Both sides of the craft are tested; markX gets the forward end of each
-                        // crossing and markZ the aft end, both along x.
-                        if (Across(part, side * target, out lo, out hi))
+                        // Both sides of the craft are tested; foreEnds gets the forward end of each
+                        // crossing and aftEnds the aft end, both along x.
+                        if (Across(part, side * span, out lo, out hi))
                         {
-                            markX.Add(lo);
-                            markZ.Add(hi);
+                            foreEnds.Add(lo);
+                            aftEnds.Add(hi);
                         }
                     }
                 }
@@ -911,22 +911,22 @@ namespace BrireRa.Aeronautic
                 double leading = shape.LeadingM[n];
                 double trailing = leading + shape.ChordM[n];
                 SecondarySurface canard = shape.Canard;
-                double floor = CanardFloor(shape, target);
+                double floor = CanardFloor(shape, span);
                 double best = double.PositiveInfinity, deepest = double.NegativeInfinity;
-                bool[] owned = new bool[markX.Count];
-                for (int mark = 0; mark < markX.Count; mark++)
+                bool[] owned = new bool[foreEnds.Count];
+                for (int mark = 0; mark < foreEnds.Count; mark++)
                 {
                     // A crossing overlaps the chord if it ends no more than GrilleM ahead of the
                     // leading edge and starts behind the canard floor but not behind the trailing
                     // edge.
-                    if (markZ[mark] < leading - GrilleM
-                        || markX[mark] > trailing || markX[mark] < floor)
+                    if (aftEnds[mark] < leading - GrilleM
+                        || foreEnds[mark] > trailing || foreEnds[mark] < floor)
                     {
                         continue;
                     }
                     owned[mark] = true;
-                    best = Math.Min(best, markX[mark]);
-                    deepest = Math.Max(deepest, markZ[mark]);
+                    best = Math.Min(best, foreEnds[mark]);
+                    deepest = Math.Max(deepest, aftEnds[mark]);
                 }
                 // No crossing overlapped the chord.
                 if (double.IsInfinity(best))
@@ -938,15 +938,15 @@ namespace BrireRa.Aeronautic
                         continue;
                     }
                     int forward = -1;
-                    for (int mark = 0; mark < markX.Count; mark++)
+                    for (int mark = 0; mark < foreEnds.Count; mark++)
                     {
-                        if (markX[mark] > trailing)
+                        if (foreEnds[mark] > trailing)
                         {
                             continue;
                         }
-                        // Without overlap, the crossing reaching farthest aft (largest markZ) that
+                        // Without overlap, the crossing reaching farthest aft (largest aftEnds) that
                         // still starts ahead of the trailing edge is taken.
-                        if (forward < 0 || markZ[mark] > markZ[forward])
+                        if (forward < 0 || aftEnds[mark] > aftEnds[forward])
                         {
                             forward = mark;
                         }
@@ -956,8 +956,8 @@ namespace BrireRa.Aeronautic
                         continue;
                     }
                     owned[forward] = true;
-                    best = markX[forward];
-                    deepest = markZ[forward];
+                    best = foreEnds[forward];
+                    deepest = aftEnds[forward];
                 }
                 found[n] = true;
                 // When the secondary surface is a canard but not assigned as Canard, parts up to 2
@@ -969,20 +969,20 @@ namespace BrireRa.Aeronautic
                 for (bool grew = true; grew;)
                 {
                     grew = false;
-                    for (int mark = 0; mark < markX.Count; mark++)
+                    for (int mark = 0; mark < foreEnds.Count; mark++)
                     {
                         // A crossing joins if it ends within gathered of the forward edge and
                         // starts within TouchM of the aft end reached so far, and lies behind the
                         // canard floor.
-                        if (owned[mark] || markX[mark] < floor
-                            || markZ[mark] < best - gathered || markX[mark] > deepest + TouchM)
+                        if (owned[mark] || foreEnds[mark] < floor
+                            || aftEnds[mark] < best - gathered || foreEnds[mark] > deepest + TouchM)
                         {
                             continue;
                         }
                         owned[mark] = true;
                         grew = true;
-                        best = Math.Min(best, markX[mark]);
-                        deepest = Math.Max(deepest, markZ[mark]);
+                        best = Math.Min(best, foreEnds[mark]);
+                        deepest = Math.Max(deepest, aftEnds[mark]);
                     }
                 }
                 shape.LeadingM[n] = (float)best;
@@ -1011,14 +1011,14 @@ namespace BrireRa.Aeronautic
             }
             for (int n = 0; n < count; n++)
             {
-                double region = shape.StationSpan(n);
+                double span = shape.StationSpan(n);
                 double near = double.PositiveInfinity;
                 double far = double.PositiveInfinity;
-                for (int m = n - 1; m >= 0 && shape.StationSpan(m) >= region - NarrowM; m--)
+                for (int m = n - 1; m >= 0 && shape.StationSpan(m) >= span - NarrowM; m--)
                 {
                     near = Math.Min(near, run[m]);
                 }
-                for (int m = n + 1; m < count && shape.StationSpan(m) <= region + NarrowM; m++)
+                for (int m = n + 1; m < count && shape.StationSpan(m) <= span + NarrowM; m++)
                 {
                     far = Math.Min(far, run[m]);
                 }
@@ -1219,29 +1219,29 @@ namespace BrireRa.Aeronautic
             }
             for (int n = 0; n < WingShape.Stations; n++)
             {
-                double range = shape.StationSpan(n);
+                double span = shape.StationSpan(n);
                 // Stations inside 45 % of the body radius lie over the body and are left alone.
-                if (range >= shape.SemispanM || range < BodyRadiusM * 0.45)
+                if (span >= shape.SemispanM || span < BodyRadiusM * 0.45)
                 {
                     continue;
                 }
-                double printed = shape.LeadingM[n];
-                double trail = printed + shape.ChordM[n];
+                double leading = shape.LeadingM[n];
+                double trailing = leading + shape.ChordM[n];
                 double miss = 0.0;
-                double best = printed;
+                double best = leading;
                 // The walk runs forward in 4 cm steps.
                 double step = 0.04;
                 // How far forward the walk may go: the least of MaxRiseM, MantleSpreadM of the
                 // chord and the distance to the canard floor. A 3 m chord gives min(1.2, 1.05) =
                 // 1.05 m.
                 double reach = Math.Min(Math.Min(MaxRiseM, shape.ChordM[n] * MantleSpreadM),
-                    printed - SkinFloor(shape, range));
+                    leading - SkinFloor(shape, span));
                 // The walk starts slightly aft of the current edge, by at most RaisedReach or a
                 // tenth of the chord, so an edge sitting just behind roof still finds it.
-                for (double abscissa = printed + Math.Min(RaisedReach, shape.ChordM[n] * 0.1);
-                    abscissa >= printed - reach; abscissa -= step)
+                for (double abscissa = leading + Math.Min(RaisedReach, shape.ChordM[n] * 0.1);
+                    abscissa >= leading - reach; abscissa -= step)
                 {
-                    double roof = Math.Max(MeshRoof(abscissa, range), MeshRoof(abscissa, -range));
+                    double roof = Math.Max(MeshRoof(abscissa, span), MeshRoof(abscissa, -span));
                     // Roof counts where either side lies between MantleThinM below and 0.6 m above
                     // the station's mid height.
                     bool ok = roof > Empty && roof >= shape.MidM[n] - MantleThinM
@@ -1261,7 +1261,7 @@ namespace BrireRa.Aeronautic
                 }
                 // If no hit lies ahead of the edge, best stays at the old edge and nothing moves.
                 shape.LeadingM[n] = (float)best;
-                shape.ChordM[n] = (float)(trail - best);
+                shape.ChordM[n] = (float)(trailing - best);
             }
             // Bridging runs on the walked edges, so a station the walk moved can carry its
             // neighbours.
@@ -1281,16 +1281,16 @@ namespace BrireRa.Aeronautic
                     {
                         continue;
                     }
-                    WingShape.Station answer = shape.At(span);
+                    WingShape.Station station = shape.At(span);
                     int index = v * Width + u;
-                    if (abscissa < answer.LeadingM || abscissa > answer.LeadingM + answer.ChordM)
+                    if (abscissa < station.LeadingM || abscissa > station.LeadingM + station.ChordM)
                     {
                         continue;
                     }
                     // Only roof standing above the mid height, by no more than 0.6 m, lifts the
                     // mantle; lower or higher roof is left alone.
-                    if (RawTop[index] <= answer.MidM
-                        || RawTop[index] > answer.MidM + 0.6)
+                    if (RawTop[index] <= station.MidM
+                        || RawTop[index] > station.MidM + 0.6)
                     {
                         continue;
                     }
@@ -1312,26 +1312,26 @@ namespace BrireRa.Aeronautic
             }
             for (int n = 0; n < WingShape.Stations; n++)
             {
-                double range = shape.StationSpan(n);
+                double span = shape.StationSpan(n);
                 // Stations from 45 % of the body radius out to SpikeM beyond the root.
-                if (range < BodyRadiusM * 0.45 || range > shape.RootSpanM + SpikeM)
+                if (span < BodyRadiusM * 0.45 || span > shape.RootSpanM + SpikeM)
                 {
                     continue;
                 }
                 // Row of the station's span, clamped into the grid.
-                int v = Math.Min(Height - 1, Math.Max(0, (int)(range / CellM)));
-                double printed = shape.LeadingM[n];
-                double trail = printed + shape.ChordM[n];
+                int v = Math.Min(Height - 1, Math.Max(0, (int)(span / CellM)));
+                double leading = shape.LeadingM[n];
+                double trailing = leading + shape.ChordM[n];
                 double run = 0.0;
-                double abscissa = printed;
+                double abscissa = leading;
                 // Column holding the current leading edge, clamped to the last column.
-                int start = Math.Min(Width - 1, (int)((printed - OriginX) / CellM));
+                int start = Math.Min(Width - 1, (int)((leading - OriginX) / CellM));
                 for (int u = start; u >= 0; u--)
                 {
                     double cell = OriginX + (u + 0.5) * CellM;
                     // The walk reaches at most 2 m, or MantleSpreadM of the chord if less, forward
                     // of the edge.
-                    if (printed - cell > Math.Min(2.0, shape.ChordM[n] * MantleSpreadM))
+                    if (leading - cell > Math.Min(2.0, shape.ChordM[n] * MantleSpreadM))
                     {
                         break;
                     }
@@ -1353,14 +1353,14 @@ namespace BrireRa.Aeronautic
                         Wing[v * Width + u] = 1.0f;
                     }
                 }
-                if (abscissa >= printed)
+                if (abscissa >= leading)
                 {
                     continue;
                 }
                 // A shoulder that moves forward counts towards FrontM like the level extension.
-                FrontM = Math.Max(FrontM, printed - abscissa);
+                FrontM = Math.Max(FrontM, leading - abscissa);
                 shape.LeadingM[n] = (float)abscissa;
-                shape.ChordM[n] = (float)(trail - abscissa);
+                shape.ChordM[n] = (float)(trailing - abscissa);
             }
         }
 
@@ -1725,12 +1725,12 @@ namespace BrireRa.Aeronautic
             {
                 for (int n = 0; n < WingShape.Stations; n++)
                 {
-                    double range = shape.StationSpan(n);
-                    if (range < 0.6 * bodyRadius || range >= bodySpan)
+                    double span = shape.StationSpan(n);
+                    if (span < 0.6 * bodyRadius || span >= bodySpan)
                     {
                         continue;
                     }
-                    int row = Math.Min((int)(range / CellM), Height - 1);
+                    int row = Math.Min((int)(span / CellM), Height - 1);
                     double trailing = shape.LeadingM[n] + shape.ChordM[n];
                     for (int u = 0; u < Width; u++)
                     {
@@ -1792,15 +1792,15 @@ namespace BrireRa.Aeronautic
                 {
                     break;
                 }
-                double printed = shape.LeadingM[n];
-                double best = printed;
-                double trailing = printed + shape.ChordM[n];
+                double leading = shape.LeadingM[n];
+                double best = leading;
+                double trailing = leading + shape.ChordM[n];
                 double along = span / halfWidth;
                 // The reach tapers with the square of the span: full on the centerline, none at
                 // the half-width. The walk never goes past 2 m or MantleSpreadM of the chord.
                 double limit = Math.Max(nose - reach * (1.0 - along * along),
-                    printed - Math.Min(2.0, shape.ChordM[n] * MantleSpreadM));
-                for (double abscissa = printed; abscissa >= limit; abscissa -= 0.04)
+                    leading - Math.Min(2.0, shape.ChordM[n] * MantleSpreadM));
+                for (double abscissa = leading; abscissa >= limit; abscissa -= 0.04)
                 {
                     double roof = ForebodyRoof(abscissa, span, halfWidth, mid, clearance, canard.RootHeightM);
                     // The walk stops at the first step without suitable roof; unlike
@@ -1814,7 +1814,7 @@ namespace BrireRa.Aeronautic
                 shape.LeadingM[n] = (float)best;
                 shape.ChordM[n] = (float)(trailing - best);
                 // Only a move of more than TouchM counts as joining the forebody.
-                if (best < printed - TouchM)
+                if (best < leading - TouchM)
                 {
                     ForebodyJoined = true;
                 }
