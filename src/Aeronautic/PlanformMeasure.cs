@@ -103,10 +103,10 @@ namespace BrireRa.Aeronautic
 
             // The trailing line is fitted over the outboard stretch before
             // the parts are split.
-            double oa, ob;
+            double trailIntercept, trailSlope;
             // The trailing line is fitted first because it decides which polygons count as
             // fairing, and the later re-draws depend on that split.
-            FitLine(all, k => step * k, k => cols[k].Trailing, out oa, out ob);
+            FitLine(all, k => step * k, k => cols[k].Trailing, out trailIntercept, out trailSlope);
 
             // A polygon centred behind the fitted trailing line - a fairing
             // or blunt trailing edge - is kept apart from the wing.
@@ -118,12 +118,12 @@ namespace BrireRa.Aeronautic
                 // The centre uses |Z| so that both mirrored halves are compared against the same
                 // one-sided trailing line.
                 x /= p.X.Length; z /= p.X.Length;
-                (x > oa + ob * z + AftMarginM ? fairing : outboard).Add(p);
+                (x > trailIntercept + trailSlope * z + AftMarginM ? fairing : outboard).Add(p);
             }
 
             // Polygons lying wholly ahead of the fitted leading line are bodies.
-            double la, lb;
-            FitLine(all, k => step * k, k => cols[k].Leading, out la, out lb);
+            double leadIntercept, leadSlope;
+            FitLine(all, k => step * k, k => cols[k].Leading, out leadIntercept, out leadSlope);
             List<SurfacePolygon> bodies = new List<SurfacePolygon>();
             // Walking backwards lets RemoveAt drop the current polygon without shifting the ones
             // still to be visited.
@@ -132,16 +132,16 @@ namespace BrireRa.Aeronautic
                 SurfacePolygon p = outboard[i];
                 bool inside = true;
                 for (int v2 = 0; v2 < p.X.Length && inside; v2++)
-                    inside = p.X[v2] < la + lb * Math.Abs(p.Z[v2]) - CanardGapM;
+                    inside = p.X[v2] < leadIntercept + leadSlope * Math.Abs(p.Z[v2]) - CanardGapM;
                 if (inside) { bodies.Add(p); outboard.RemoveAt(i); }
             }
 
-            Column[] coupled = null;
+            Column[] bodyColumns = null;
             if (bodies.Count > 0 && outboard.Count > 0)
             {
                 // The bodies are measured on their own so the canard search can read their
                 // planform after the wing is re-drawn.
-                coupled = Columns(Draw(bodies), semispan);
+                bodyColumns = Columns(Draw(bodies), semispan);
                 // With no fairing, the wing is re-measured without the bodies.
                 if (fairing.Count == 0)
                 {
@@ -162,16 +162,16 @@ namespace BrireRa.Aeronautic
             {
                 v = Draw(outboard);
                 cols = Columns(v, semispan);
-                Column[] sub = Columns(Draw(fairing), semispan);
+                Column[] fairingColumns = Columns(Draw(fairing), semispan);
                 // The fairing is drawn on its own raster, so its run replaces whatever second run
                 // the wing's own rows carried.
                 for (int i = 0; i < span; i++)
-                    if (cols[i] != null && sub[i] != null)
+                    if (cols[i] != null && fairingColumns[i] != null)
                     {
                         cols[i].HasSecond = true;
-                        cols[i].SecondLeading = sub[i].Leading;
-                        cols[i].SecondTrailing = sub[i].Trailing;
-                        cols[i].SecondMid = sub[i].Mid;
+                        cols[i].SecondLeading = fairingColumns[i].Leading;
+                        cols[i].SecondTrailing = fairingColumns[i].Trailing;
+                        cols[i].SecondMid = fairingColumns[i].Mid;
                     }
                 all.Clear();
                 for (int i = from; i <= top; i++)
@@ -256,10 +256,10 @@ namespace BrireRa.Aeronautic
             // from running on fewer than two rows.
             if (measured.Count < 2) measured = all;
 
-            double a, slope;
-            FitLine(all, k => step * k, k => cols[k].Leading, out a, out slope);
-            double tanChord;
-            FitLine(all, k => step * k, k => cols[k].Trailing, out tanChord, out double trailTan);
+            double apex, slope;
+            FitLine(all, k => step * k, k => cols[k].Leading, out apex, out slope);
+            double trailRoot;
+            FitLine(all, k => step * k, k => cols[k].Trailing, out trailRoot, out double trailTan);
             double mid, tanDih;
             FitLine(measured, k => step * k, k => cols[k].Mid, out mid, out tanDih);
 
@@ -273,17 +273,17 @@ namespace BrireRa.Aeronautic
             WingShape shape = new WingShape { SemispanM = semispan, RootSpanM = step * first, InnerSpanM = step * firstFilled };
             for (int i = 0; i < span; i++)
             {
-                double span2 = step * i;
+                double spanM = step * i;
                 Column c = cols[i];
                 if (i < firstFilled || c == null)
                 {
                     // Stations inboard of the filled stretch and empty rows
                     // take the fitted lines.
-                    shape.LeadingM[i] = (float)(a + slope * span2);
+                    shape.LeadingM[i] = (float)(apex + slope * spanM);
                     // The chord is floored at one raster cell so a crossing of the fitted lines
                     // cannot give zero or negative chord.
-                    shape.ChordM[i] = (float)Math.Max(tanChord + trailTan * span2 - shape.LeadingM[i], v.Cell);
-                    shape.MidM[i] = (float)(mid + tanDih * span2);
+                    shape.ChordM[i] = (float)Math.Max(trailRoot + trailTan * spanM - shape.LeadingM[i], v.Cell);
+                    shape.MidM[i] = (float)(mid + tanDih * spanM);
                     shape.Thickness[i] = (float)ratio;
                     continue;
                 }
@@ -306,16 +306,16 @@ namespace BrireRa.Aeronautic
             // of span entries.
             Array.Copy(WingShape.LatticeLoading(shape), shape.Loading, span);
             shape.Secondary = Secondary(cols, first, semispan);
-            if (coupled != null)
-                shape.Canard = Canard(coupled, semispan, side);
+            if (bodyColumns != null)
+                shape.Canard = Canard(bodyColumns, semispan, side);
             // With no second run, the canard stands as the secondary surface.
             if (shape.Secondary == null && shape.Canard != null)
                 shape.Secondary = shape.Canard;
             return new Result {
                 Shape = shape,
-                Apex = a,
+                Apex = apex,
                 TanSweep = slope,
-                RootChord = Math.Max(tanChord - a, v.Cell),
+                RootChord = Math.Max(trailRoot - apex, v.Cell),
                 MidRoot = mid,
                 TanDihedral = tanDih,
                 Thickness = ratio,
@@ -485,7 +485,7 @@ namespace BrireRa.Aeronautic
                 else if (c == v.Width && c0 >= 0) Close(c0, c1, ref s0, ref s1, ref a0, ref a1);
             }
             if (s0 < 0) return null;
-            Column deep = new Column {
+            Column column = new Column {
                 Leading = v.OriginX + s0 * v.Cell,
                 Trailing = v.OriginX + (s1 + 1) * v.Cell,
                 Mid = MedianMid(v, row, s0, s1),
@@ -495,12 +495,12 @@ namespace BrireRa.Aeronautic
             // raster noise.
             if (a0 >= 0 && a1 - a0 + 1 >= MinSecondCells)
             {
-                deep.HasSecond = true;
-                deep.SecondLeading = v.OriginX + a0 * v.Cell;
-                deep.SecondTrailing = v.OriginX + (a1 + 1) * v.Cell;
-                deep.SecondMid = MedianMid(v, row, a0, a1);
+                column.HasSecond = true;
+                column.SecondLeading = v.OriginX + a0 * v.Cell;
+                column.SecondTrailing = v.OriginX + (a1 + 1) * v.Cell;
+                column.SecondMid = MedianMid(v, row, a0, a1);
             }
-            return deep;
+            return column;
         }
 
         /// <summary>
@@ -593,35 +593,35 @@ namespace BrireRa.Aeronautic
                 double slope = double.IsNaN(e[next]) || next == end ? 0 : (e[end] - e[next]) / (end - next);
                 return e[end] + slope * (s - end);
             };
-            double[] abeam = new double[edge.Length];
-            for (int s = 0; s < edge.Length; s++) abeam[s] = edge[s] * outward;
+            double[] outwardEdge = new double[edge.Length];
+            for (int s = 0; s < edge.Length; s++) outwardEdge[s] = edge[s] * outward;
             // The min sweep erodes forward bumps and the max sweep restores the edge, a
             // morphological opening; NaN stations are left as they were.
-            double[] forward = Sweep(Sweep(abeam, from, at, true), from, at, false, abeam);
+            double[] opened = Sweep(Sweep(outwardEdge, from, at, true), from, at, false, outwardEdge);
             double[] result = new double[edge.Length];
             for (int s = 0; s < edge.Length; s++)
-                result[s] = s < from || double.IsNaN(edge[s]) ? edge[s] : forward[s] * outward;
+                result[s] = s < from || double.IsNaN(edge[s]) ? edge[s] : opened[s] * outward;
             return result;
         }
 
         private static double[] Sweep(double[] read, int from, Func<double[], int, double> at, bool min, double[] original = null)
         {
             double[] src = original ?? read;
-            double[] outer = new double[read.Length];
+            double[] swept = new double[read.Length];
             for (int s = 0; s < read.Length; s++)
             {
                 // Extrapolated neighbours can be NaN at an empty end; these are skipped so one
                 // empty row does not blank its window.
-                if (s < from || double.IsNaN(src[s])) { outer[s] = src[s]; continue; }
+                if (s < from || double.IsNaN(src[s])) { swept[s] = src[s]; continue; }
                 double cap = at(read, s);
                 for (int j = -PodStations; j <= PodStations; j++)
                 {
                     double neighbour = at(read, s + j);
                     if (!double.IsNaN(neighbour)) cap = min ? Math.Min(cap, neighbour) : Math.Max(cap, neighbour);
                 }
-                outer[s] = cap;
+                swept[s] = cap;
             }
-            return outer;
+            return swept;
         }
 
         // A Gaussian-weighted line fit over each station's neighbours
@@ -632,13 +632,13 @@ namespace BrireRa.Aeronautic
             int n = Resolution / 4;
             // For 64 stations sigma is 0.06 * 63 = 3.78 and the radius is 12 stations, where the
             // weight has fallen to about 1%.
-            double sigma = SpanSmoothing * (n - 1), var = sigma * sigma;
+            double sigma = SpanSmoothing * (n - 1), variance = sigma * sigma;
             int radius = (int)Math.Ceiling(3 * sigma);
             float[][] c = new float[4][] { (float[])shape.LeadingM.Clone(), new float[n], (float[])shape.MidM.Clone(), (float[])shape.Thickness.Clone() };
             // The trailing edge is smoothed rather than the chord, so leading and trailing edges
             // are smoothed alike and the chord comes from their difference.
             for (int i = 0; i < n; i++) c[1][i] = shape.LeadingM[i] + shape.ChordM[i];
-            Func<int, double> weight = t => Math.Exp(-(t * t) / (2 * var));
+            Func<int, double> weight = t => Math.Exp(-(t * t) / (2 * variance));
             List<int> band = new List<int>();
             double[] fit = new double[4];
             for (int s = from; s < n; s++)
@@ -664,7 +664,7 @@ namespace BrireRa.Aeronautic
 
         // The bodies' first solid run outboard of the side, taken as a
         // canard when it spans enough and does not widen toward its tip.
-        private static SecondarySurface Canard(Column[] fore, double semispan, double side)
+        private static SecondarySurface Canard(Column[] bodyColumns, double semispan, double side)
         {
             int span = Resolution / 4;
             double step = semispan / (span - 1);
@@ -673,24 +673,24 @@ namespace BrireRa.Aeronautic
             // The search starts at the first station outboard of the side, clamped to the table.
             for (int i = Math.Min((int)Math.Ceiling(side / step), span - 1); i < span; i++)
             {
-                if (fore[i] == null) { if (i0 >= 0) break; continue; }
+                if (bodyColumns[i] == null) { if (i0 >= 0) break; continue; }
                 if (i0 < 0) i0 = i;
                 i1 = i;
-                area += fore[i].Chord * step;
+                area += bodyColumns[i].Chord * step;
             }
             // A canard needs MinSecondStations stations and a tip past 30% of semispan and at
             // least 0.15 m beyond the side.
             if (i0 < 0 || i1 < i0 + MinSecondStations - 1 || (i1 + 0.5) * step < Math.Max(0.3 * semispan, side + 0.15)) return null;
-            Column tip = fore[i1], inner = fore[Math.Max(i1 - 1, i0)];
+            Column tip = bodyColumns[i1], inner = bodyColumns[Math.Max(i1 - 1, i0)];
             // A tip chord more than 1.2 times the root chord means the run widens outward, so it
             // is not taken as a canard.
-            if ((tip.Chord + inner.Chord) / 2 > 1.2 * fore[i0].Chord) return null;
+            if ((tip.Chord + inner.Chord) / 2 > 1.2 * bodyColumns[i0].Chord) return null;
             return new SecondarySurface {
                 IsCanard = true,
                 RootSpanM = i0 * step,
-                RootLeadingM = fore[i0].Leading,
-                RootChordM = Math.Max(fore[i0].Chord, step),
-                RootHeightM = fore[i0].Mid,
+                RootLeadingM = bodyColumns[i0].Leading,
+                RootChordM = Math.Max(bodyColumns[i0].Chord, step),
+                RootHeightM = bodyColumns[i0].Mid,
                 SemispanM = (i1 + 0.5) * step,
                 TipLeadingM = (tip.Leading + inner.Leading) / 2,
                 TipChordM = Math.Max((tip.Chord + inner.Chord) / 2, step),
@@ -704,7 +704,7 @@ namespace BrireRa.Aeronautic
             int span = Resolution / 4;
             double step = semispan / (span - 1);
             int i1 = -1;
-            double toed = 0, area = 0;
+            double canardVotes = 0, area = 0;
             for (int i = root; i < span; i++)
             {
                 Column c = columns[i];
@@ -713,23 +713,23 @@ namespace BrireRa.Aeronautic
                 area += (c.SecondTrailing - c.SecondLeading) * step;
                 // Each station votes by whether its second run starts ahead of the wing's leading
                 // edge; a majority ahead makes it a canard.
-                toed += c.SecondLeading < c.Leading ? 1 : -1;
+                canardVotes += c.SecondLeading < c.Leading ? 1 : -1;
             }
             if (i1 < root + MinSecondStations - 1) return null;
 
-            Column tip = columns[i1], inner = columns[Math.Max(i1 - 1, root)], fc = columns[root];
+            Column tip = columns[i1], inner = columns[Math.Max(i1 - 1, root)], rootColumn = columns[root];
             // The area inboard of the root is filled out with the root station's second chord over
             // the root span.
-            area += (fc.SecondTrailing - fc.SecondLeading) * root * step;
+            area += (rootColumn.SecondTrailing - rootColumn.SecondLeading) * root * step;
             int r0 = root;
             while (r0 > 0 && columns[r0 - 1] != null && columns[r0 - 1].HasSecond) r0--;
-            Column fore = columns[r0];
+            Column inboardColumn = columns[r0];
             return new SecondarySurface {
                 RootSpanM = r0 * step,
-                RootLeadingM = fore.SecondLeading,
-                RootChordM = Math.Max(fore.SecondTrailing - fore.SecondLeading, step),
-                RootHeightM = fore.SecondMid,
-                IsCanard = toed > 0,
+                RootLeadingM = inboardColumn.SecondLeading,
+                RootChordM = Math.Max(inboardColumn.SecondTrailing - inboardColumn.SecondLeading, step),
+                RootHeightM = inboardColumn.SecondMid,
+                IsCanard = canardVotes > 0,
                 SemispanM = (i1 + 0.5) * step,
                 TipLeadingM = (tip.SecondLeading + inner.SecondLeading) / 2,
                 TipChordM = Math.Max((tip.SecondTrailing - tip.SecondLeading + inner.SecondTrailing - inner.SecondLeading) / 2, step),
