@@ -168,7 +168,7 @@ namespace BrireRa
             public Vessel V;
             public List<SurfacePolygon> Surfaces;
             public List<Part> Owners;
-            public double NoseX, TailX, Radius, Height, MassG;
+            public double NoseX, TailX, Radius, Height, MassKg;
             public List<CraftMeshes.Raw> Meshes;
             public Quaternion ToCanonical;
             public Vector3 Origin;
@@ -278,10 +278,10 @@ namespace BrireRa
         // has to stay over PoseDriftM for PoseHoldS.
         private bool PoseMoved()
         {
-            // Published for display even when SwingFix is off.
+            // Published for display even when FollowPose is off.
             PoseDriftNow = poseResidual;
             float now = Time.time;
-            if (!SwingFix)
+            if (!FollowPose)
             {
                 this.poseDriftSince = -1f;
                 return false;
@@ -312,10 +312,10 @@ namespace BrireRa
         }
 
         /// <summary>Whether the pose check and the shape carry run.</summary>
-        public static bool SwingFix = true;
+        public static bool FollowPose = true;
         private static string lastSideReach = "";
         /// <returns>+1 or -1, the side that still carries the vapor, 0 when both ends are there.</returns>
-        private double LostSide(List<SurfacePolygon> surfaces, double noseX, double tailX)
+        private double KeptSide(List<SurfacePolygon> surfaces, double noseX, double tailX)
         {
             double plus = 0, minus = 0;
             // Only surfaces ahead of three quarters of the length count, the tail says nothing about the wings.
@@ -360,14 +360,14 @@ namespace BrireRa
         /// instead of jumping, and eases out whatever offset is left when a new measurement arrives.</summary>
         private void CarryShape()
         {
-            if (lastShape == null || prevShape == null || !SwingFix) return;
-            float span = lastShapeAt - prevShapeAt;
+            if (lastShape == null || prevShape == null || !FollowPose) return;
+            float interval = lastShapeAt - prevShapeAt;
             // Steps are in units of the interval between the two measurements: a lag of 0.1 s
             // after measurements 0.2 s apart gives 0.5, so half the last drift is added again.
             // Under 0.02 s apart the rate is unreliable and nothing is carried. Past CarryMaxS
             // the carry fades out over CarryBlendS, back to the measurement.
-            float step = span > 0.02f
-                ? Mathf.Min(Time.time - lastShapeAt, CarryMaxS) / span
+            float step = interval > 0.02f
+                ? Mathf.Min(Time.time - lastShapeAt, CarryMaxS) / interval
                     * Mathf.Exp(-Mathf.Max(Time.time - lastShapeAt - CarryMaxS, 0f) / CarryBlendS)
                 : 0f;
             int n = WingShape.Stations; // stations of a wing shape
@@ -410,15 +410,15 @@ namespace BrireRa
                 // Per-frame decay: at a 60 Hz frame, exp(-0.0167/0.06) is about 0.76, so the
                 // offset falls under a tenth in about 0.14 s.
                 float decay = Mathf.Exp(-Time.deltaTime / CarryBlendS);
-                float left = 0f;
+                float remaining = 0f;
                 for (int k = 0; k < n; k++)
                 {
                     l[k] += offL[k]; c[k] = Mathf.Max(c[k] + offC[k], 0.05f); m[k] += offM[k];
                     offL[k] *= decay; offC[k] *= decay; offM[k] *= decay;
-                    left = Mathf.Max(left, Mathf.Abs(offL[k]), Mathf.Abs(offC[k]), Mathf.Abs(offM[k]));
+                    remaining = Mathf.Max(remaining, Mathf.Abs(offL[k]), Mathf.Abs(offC[k]), Mathf.Abs(offM[k]));
                 }
                 // Under 2 mm the offset is dropped.
-                if (left < 0.002f) haveOffset = false;
+                if (remaining < 0.002f) haveOffset = false;
             }
             float drift = 0f;
             for (int k = 0; k < n; k++)
@@ -565,13 +565,13 @@ namespace BrireRa
                 sun = sunTo.normalized;
             }
             MeasureFlex(root.position, frame);
-            var bend = flexTurn == Vector3.zero
+            var flexRotation = flexTurn == Vector3.zero
                 ? Quaternion.identity
                 : Quaternion.AngleAxis(flexTurn.magnitude * Mathf.Rad2Deg, flexTurn);
             return new VaporFrameInput
             {
                 Position = root.position + frame * flexShift,
-                Attitude = frame * bend,
+                Attitude = frame * flexRotation,
                 Velocity = vessel.GetSrfVelocity(),
                 RawLoadG = MeasureLoad(frame * Vector3.up),
                 AltitudeM = vessel.altitude,
@@ -609,7 +609,7 @@ namespace BrireRa
             // and shift are zeroed.
             if (shape == null || flexParts.Count < 8 || vessel.LandedOrSplashed)
             { wingFlex = Vector2.zero; flexShift = flexTurn = Vector3.zero; return; }
-            var world2vessel = Quaternion.Inverse(attitude);
+            var toCanonical = Quaternion.Inverse(attitude);
             var centroid = Vector3.zero;
             for (int k = 0; k < flexRest.Count; k++) centroid += flexRest[k];
             // Turns are taken about the rest centroid of the points, which keeps shift and turn
@@ -624,7 +624,7 @@ namespace BrireRa
                 var arm = rest - centroid;
                 // Observed displacement in the canonical frame: where the stored part-local point
                 // is now minus where it was at the measurement.
-                var obs = world2vessel * (flexParts[k].transform.TransformPoint(flexLocal[k]) - origin) - rest;
+                var obs = toCanonical * (flexParts[k].transform.TransformPoint(flexLocal[k]) - origin) - rest;
                 // Distance past the wing root, the bend grows with it.
                 double over = Math.Max(Math.Abs(rest.z) - shape.RootSpanM, 0);
                 for (int term = 0; term < 3; term++)
@@ -647,18 +647,18 @@ namespace BrireRa
             }
             // A singular system keeps the previous pose and residual.
             if (!Solve(flexNormal, flexRight, flexFit)) return;
-            poseResidual = FlexResidual(world2vessel, origin, centroid);
+            poseResidual = FlexResidual(toCanonical, origin, centroid);
             var turn = new Vector3((float)flexFit[3], (float)flexFit[4], (float)flexFit[5]);
             // The fit turns about the centroid; subtracting turn x centroid moves the shift to the
             // root origin the drawn pose turns about.
             var shift = new Vector3((float)flexFit[0], (float)flexFit[1], (float)flexFit[2]) - Vector3.Cross(turn, centroid);
             var flex = new Vector2((float)flexFit[6], (float)flexFit[7]);
             float semi = (float)Math.Max(shape.SemispanM - shape.RootSpanM, 0);
-            float refChord = Mathf.Max(semi + (float)shape.RootSpanM, 1f);
+            float refLength = Mathf.Max(semi + (float)shape.RootSpanM, 1f);
             // Tip deflection (a + b*semi)*semi under 1 cm is noise, as is a shift under 1 cm with
             // a turn that moves the reference length less than 1 cm.
             if (Mathf.Abs((flex.x + flex.y * semi) * semi) < FlexMinM) flex = Vector2.zero;
-            if (shift.magnitude < FlexMinM && turn.magnitude * refChord < FlexMinM) { shift = turn = Vector3.zero; }
+            if (shift.magnitude < FlexMinM && turn.magnitude * refLength < FlexMinM) { shift = turn = Vector3.zero; }
             // Frame-rate independent easing: each frame moves 1 - exp(-dt/0.08) of the way, about
             // 19% at 60 Hz.
             float t = 1f - Mathf.Exp(-Time.deltaTime / FlexEaseS);
@@ -681,11 +681,11 @@ namespace BrireRa
                 var rest = flexRest[k];
                 var arm = rest - centroid;
                 var obs = toCanonical * (flexParts[k].transform.TransformPoint(flexLocal[k]) - origin) - rest;
-                double rs = Math.Max(Math.Abs(rest.z) - shape.RootSpanM, 0);
+                double over = Math.Max(Math.Abs(rest.z) - shape.RootSpanM, 0);
                 // Prediction uses the raw fit about the centroid, before the shift is moved to the
                 // root and before the noise thresholds, so the residual measures the model error
                 // itself.
-                var pred = shift + Vector3.Cross(turn, arm) + new Vector3(0, (float)((flexFit[6] + flexFit[7] * rs) * rs), 0);
+                var pred = shift + Vector3.Cross(turn, arm) + new Vector3(0, (float)((flexFit[6] + flexFit[7] * over) * over), 0);
                 worst = Mathf.Max(worst, (obs - pred).magnitude);
             }
             return worst;
@@ -773,14 +773,14 @@ namespace BrireRa
                 return;
             this.nextLog = Time.time + 2f;
             var field = driver.State.Field;
-            var span = driver.BoxMax - driver.BoxMin;
+            var boxSize = driver.BoxMax - driver.BoxMin;
             UnityEngine.Debug.Log(string.Format(
                 "[VORTEX] wing vapor: raymarch: {0:F0} m/s alpha {1:F1} lift {2:F1} g (field {3:F1} g at {4:F1} deg)"
                 + " beta {5:F1} roll {6:F2} rad/s, alt {7:F0} m, pose drift {8:F2} m, bounds wing {9:F2} edge {10:F2} cone {11:F2} m, box {12}, step x{13:F2} detail {14}, steps {15}",
                 driver.Speed, driver.Alpha * 180.0 / Math.PI, driver.LoadG,
                 KspBaseline.FieldLoad(driver.EffectiveLoad), driver.Flight.AngleOfAttackRad * 180.0 / Math.PI,
                 driver.Beta * 180.0 / Math.PI, driver.RollRate, driver.Altitude, this.poseResidual,
-                field.WingBoundM, field.EdgeBoundM, field.ConeBoundM, span, driver.StepScale, driver.Detail, driver.MaxSteps));
+                field.WingBoundM, field.EdgeBoundM, field.ConeBoundM, boxSize, driver.StepScale, driver.Detail, driver.MaxSteps));
         }
 
         /// <summary>Starts over for a new or changed vessel: resets the driver, collects the lifting surfaces
@@ -828,18 +828,18 @@ namespace BrireRa
         {
             try
             {
-            var flatten = System.Diagnostics.Stopwatch.StartNew();
+            var stage = System.Diagnostics.Stopwatch.StartNew();
             // Flattening runs in parallel with the airframe build; both read only job data.
             var flattenTask = System.Threading.Tasks.Task.Run(() =>
             {
-                var fw = System.Diagnostics.Stopwatch.StartNew();
+                var flattenWatch = System.Diagnostics.Stopwatch.StartNew();
                 var flat = Flatten(j.Meshes, j.ToCanonical, j.Origin);
-                j.FlattenMs = fw.Elapsed.TotalMilliseconds;
+                j.FlattenMs = flattenWatch.Elapsed.TotalMilliseconds;
                 return flat;
             });
-            j.Ok = AirframeBuilder.Build(j.Surfaces, j.NoseX, j.TailX, j.Radius, j.Height, j.MassG,
+            j.Ok = AirframeBuilder.Build(j.Surfaces, j.NoseX, j.TailX, j.Radius, j.Height, j.MassKg,
                 out j.Airframe, out j.Shape);
-            j.BuildMs = Lap(flatten);
+            j.BuildMs = Lap(stage);
             // Waits for the flatten even when the build failed, so the task never outlives the
             // job; the meshes are released afterward.
             var tris = flattenTask.Result;
@@ -847,14 +847,14 @@ namespace BrireRa
             if (!j.Ok)
                 return;
             j.Shape.Cover = WingCover.Build(tris, j.Surfaces, j.Airframe.RootSpanM, 0.7);
-            j.CoverMs = Lap(flatten);
+            j.CoverMs = Lap(stage);
             WingCover.SizeBody(j.Shape.Cover, j.Airframe);
-            j.SizeMs = Lap(flatten);
+            j.SizeMs = Lap(stage);
             if (j.Shape.Cover != null)
                 j.Shape.Cover.BuildBody(j.Shape);
-            j.BodyBuildMs = Lap(flatten);
+            j.BodyBuildMs = Lap(stage);
             KspBaseline.Prepare(j.Shape);
-            j.PrepareMs = Lap(flatten);
+            j.PrepareMs = Lap(stage);
             j.FinishMs = j.SizeMs + j.BodyBuildMs + j.PrepareMs;
             }
             catch (Exception e) { j.Error = e; }
@@ -875,24 +875,24 @@ namespace BrireRa
             centroid /= Mathf.Max(v.parts.Count, 1);
             // Vessel axes: nose on the largest extent, the sign from where the command parts sit.
             var axis = Spread(v, root.forward) >= 0.95f * Spread(v, root.up) ? Vector3.forward : Vector3.up;
-            float command = 0f;
-            int poses = 0;
+            float commandOffset = 0f;
+            int commandParts = 0;
             foreach (var part in v.parts)
             {
                 if (part.FindModuleImplementing<ModuleCommand>() == null)
                     continue;
-                command += Vector3.Dot(part.transform.position - centroid, root.TransformDirection(axis));
-                poses++;
+                commandOffset += Vector3.Dot(part.transform.position - centroid, root.TransformDirection(axis));
+                commandParts++;
             }
             // Command parts are taken to sit toward the nose: if their summed offset points aft,
             // the axis is turned round. Without any command part the sign stays a guess.
-            if (poses > 0 && command < 0f)
+            if (commandParts > 0 && commandOffset < 0f)
                 axis = -axis;
             var wideAxis = Vector3.Cross(axis, Vector3.right).normalized;
-            bool liftoff = v.LandedOrSplashed || v.srfSpeed < 30.0;
+            bool grounded = v.LandedOrSplashed || v.srfSpeed < 30.0;
             // On the ground or slow the up axis of the frame is made to point away from the
             // planet; in flight the frame is kept as derived.
-            bool flipped = liftoff && Vector3.Dot(root.TransformDirection(wideAxis), v.upAxis) < 0f;
+            bool flipped = grounded && Vector3.Dot(root.TransformDirection(wideAxis), v.upAxis) < 0f;
             if (flipped)
                 wideAxis = -wideAxis;
             var frameLocal = CanonicalFrame.FromAxes(axis, wideAxis);
@@ -900,9 +900,8 @@ namespace BrireRa
             var toCanonical = Quaternion.Inverse(frame);
             var origin = root.position;
             var up = frame * Vector3.up;
-            var job = new MeasureJob { At = measuredAt, V = v, Frame = frameLocal, Grounded = liftoff, Flipped = flipped };
+            var job = new MeasureJob { At = measuredAt, V = v, Frame = frameLocal, Grounded = grounded, Flipped = flipped };
             lastMeasureTime = Time.time;
-            var watch = Stopwatch.StartNew();
             var surfaces = new List<SurfacePolygon>();
             var owners = new List<Part>();
             var lifting = new HashSet<Part>();
@@ -915,11 +914,11 @@ namespace BrireRa
                 if (box?.planform == null || box.planform.hull == null || box.planform.hull.Length < 3)
                     continue;
                 var outline = box.planform;
-                float cross = Mathf.Min(outline.gridMax.x - outline.gridMin.x,
+                float smallerExtent = Mathf.Min(outline.gridMax.x - outline.gridMin.x,
                                         outline.gridMax.y - outline.gridMin.y);
                 // Example: an outline 2 m by 0.5 m with 0.2 m thickness exceeds 0.35 x 0.5 = 0.175
                 // and is treated as body.
-                if (outline.thickness > BodyThickness * cross)
+                if (outline.thickness > BodyThickness * smallerExtent)
                     continue;
                 lifting.Add(state.part);
                 var frozen = box.Frame();
@@ -995,15 +994,15 @@ namespace BrireRa
             job.Surfaces = surfaces;
             job.Owners = owners;
             job.Flags = flags;
-            job.Pods = poses;
+            job.Pods = commandParts;
             job.NoseX = noseX;
             job.TailX = tailX;
             job.Radius = radius;
             job.Height = height;
-            job.MassG = v.GetTotalMass() * 1000d;
+            job.MassKg = v.GetTotalMass() * 1000d;
             // The mesh snapshot is taken here, the flatten leaves the main thread with the rest.
             var meshStage = Stopwatch.StartNew();
-            job.Meshes = Triangles(v, toCanonical);
+            job.Meshes = SnapshotMeshes(v, toCanonical);
             job.MeshMs = meshStage.Elapsed.TotalMilliseconds;
             job.ToCanonical = toCanonical;
             job.Origin = origin;
@@ -1063,7 +1062,7 @@ namespace BrireRa
                 ratioVessel = v;
                 this.firstRatio = -1d;
             }
-            double side = LostSide(surfaces, job.NoseX, job.TailX);
+            double side = KeptSide(surfaces, job.NoseX, job.TailX);
             // On a re-measure a changed side has to read the same twice before it is taken.
             if (remeasuring && side != loggedSideKeep)
             {
@@ -1252,7 +1251,7 @@ namespace BrireRa
         }
 
         /// <summary>Every visible part's mesh, collected once per airframe and snapshot in the current pose.</summary>
-        private List<CraftMeshes.Raw> Triangles(Vessel v, Quaternion toCanonical)
+        private List<CraftMeshes.Raw> SnapshotMeshes(Vessel v, Quaternion toCanonical)
         {
             if (meshCache == null)
                 meshCache = CraftMeshes.Collect(v);
