@@ -187,8 +187,8 @@ namespace BrireRa
             // A load that is growing in magnitude uses the 0.4 s constant, and a falling one uses
             // 0.25 s. With dt = 0.1 the step closes 1 - e^-0.25 ≈ 22% of the gap while growing and
             // ≈ 33% while falling.
-            var rate = Math.Abs(measure) >= Math.Abs(EffectiveLoad) ? LoadResponseS : LoadReleaseS;
-            EffectiveLoad += (measure - EffectiveLoad) * (1.0 - Math.Exp(-Math.Min(dt, MaxDeltaS) / rate));
+            var timeConstantS = Math.Abs(measure) >= Math.Abs(EffectiveLoad) ? LoadResponseS : LoadReleaseS;
+            EffectiveLoad += (measure - EffectiveLoad) * (1.0 - Math.Exp(-Math.Min(dt, MaxDeltaS) / timeConstantS));
 
             // the trail history advances one sample per frame
             if (Effects.TipVortices)
@@ -410,10 +410,10 @@ namespace BrireRa
                 return;
             }
 
-            float rate = Mathf.Abs(rawLoadG) >= Mathf.Abs(LoadG) ? LoadResponseS : LoadReleaseS;
+            float timeConstantS = Mathf.Abs(rawLoadG) >= Mathf.Abs(LoadG) ? LoadResponseS : LoadReleaseS;
             // When dt is zero the smoothed load holds its value.
             if (dt > 0f)
-                LoadG += (rawLoadG - LoadG) * (1f - Mathf.Exp(-Mathf.Min(dt, MaxDeltaS) / rate));
+                LoadG += (rawLoadG - LoadG) * (1f - Mathf.Exp(-Mathf.Min(dt, MaxDeltaS) / timeConstantS));
         }
 
         private static readonly Vector3 DaySun = new Vector3(1.0f, 0.96f, 0.90f);

@@ -123,13 +123,13 @@ namespace BrireRa.Aeronautic
         public static void LiftCoefficient(VaporAirframe a, double alpha, double mach,
             out double potential, out double vortex)
         {
-            Polhamus(a, mach, out double cl0, out double clc);
+            Polhamus(a, mach, out double potentialSlope, out double vortexSlope);
             double s = Math.Sin(alpha), c = Math.Cos(alpha);
-            potential = cl0 * s * c * c;
+            potential = potentialSlope * s * c * c;
             // Vortex lift never falls below 40% of its unbroken value.
-            double legs = 0.4 + 0.6 * BreakdownFraction(a, Math.Abs(alpha));
+            double breakdownScale = 0.4 + 0.6 * BreakdownFraction(a, Math.Abs(alpha));
             // sin α·|sin α| keeps the vortex lift signed with α.
-            vortex = clc * s * Math.Abs(s) * c * legs;
+            vortex = vortexSlope * s * Math.Abs(s) * c * breakdownScale;
         }
 
         public struct FlightState
@@ -187,7 +187,7 @@ namespace BrireRa.Aeronautic
             // A zero demand is treated as positive; the search still returns 0 for it.
             double sign = Math.Sign(loadFactor);
             if (sign == 0.0) sign = 1.0;
-            double unsigned = Math.Abs(loadFactor);
+            double target = Math.Abs(loadFactor);
             double bestAlpha = 0.0;
             double bestLoad = 0.0;
             // This is a coarse scan at 1° steps, so the peak is only located to within a degree.
@@ -202,13 +202,13 @@ namespace BrireRa.Aeronautic
                 }
             }
             // A demand the wing cannot reach at this speed saturates at the peak incidence.
-            if (unsigned >= bestLoad) return sign * bestAlpha;
+            if (target >= bestLoad) return sign * bestAlpha;
             double low = 0.0, high = bestAlpha;
             // the fixed bisection bound: 40 halvings
             for (int i = 0; i < 40; i++)
             {
                 double middle = (low + high) / 2.0;
-                if (load(middle) < unsigned) low = middle; else high = middle;
+                if (load(middle) < target) low = middle; else high = middle;
             }
             return sign * (low + high) / 2.0;
         }

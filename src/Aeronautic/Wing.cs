@@ -118,8 +118,8 @@ namespace BrireRa.Aeronautic {
                 for (int i = 1; i + width < edge.Length; ++i) {
                     double before = edge[i - 1], after = edge[i + width];
                     int side = 0;
-                    bool straddles = true;
-                    for (int k = 0; k < width && straddles; ++k) {
+                    bool isSpike = true;
+                    for (int k = 0; k < width && isSpike; ++k) {
                         double value = edge[i + k];
                         // A station counts only if it stands more than spikeM above the higher
                         // neighbour, or more than spikeM below the lower one. Stations in between
@@ -129,11 +129,11 @@ namespace BrireRa.Aeronautic {
                         // A width-2 run must lie wholly on one side. One point above and one below
                         // is a zig-zag, not a bump, and stays as it is.
                         if (s == 0 || (side != 0 && s != side)) {
-                            straddles = false; // one continuous run on one side, standing clear
+                            isSpike = false; // one continuous run on one side, standing clear
                         }
                         side = s;
                     }
-                    if (straddles) {
+                    if (isSpike) {
                         for (int k = 0; k < width; ++k) {
                             // This is linear infill between the neighbours. For width 2 with
                             // before = 0 and after = 3, the values become 1 and 2.
@@ -162,19 +162,19 @@ namespace BrireRa.Aeronautic {
             double semi = Math.Max(a.SpanM / 2.0, 0.001);
             // The leading edge moves aft by tan(sweep) per meter of span, and the mid line rises
             // by tan(dihedral).
-            double pitch = Math.Tan(a.LeadingEdgeSweepRad);
+            double sweepSlope = Math.Tan(a.LeadingEdgeSweepRad);
             double rise = Math.Tan(a.DihedralRad);
             var shape = new WingShape() {
                 SemispanM = semi,
                 RootSpanM = Math.Min(Math.Max(a.RootSpanM, 0.0), semi)
             };
             for (int i = 0; i < WingShape.Stations; ++i) {
-                double process = shape.StationSpan(i);
-                shape.LeadingM[i] = (float) (a.ApexM + process * pitch);
+                double span = shape.StationSpan(i);
+                shape.LeadingM[i] = (float) (a.ApexM + span * sweepSlope);
                 // The chord tapers linearly from root chord at station 0 to tip chord at station
                 // 63. RootSpanM does not affect the shape.
-                shape.ChordM[i] = (float) (a.RootChordM + (a.TipChordM - a.RootChordM) * process / semi);
-                shape.MidM[i] = (float) (a.WingHeightM + process * rise);
+                shape.ChordM[i] = (float) (a.RootChordM + (a.TipChordM - a.RootChordM) * span / semi);
+                shape.MidM[i] = (float) (a.WingHeightM + span * rise);
                 shape.Thickness[i] = (float) a.Thickness;
             }
             // The loading is computed after every station is filled, because the lattice samples
@@ -296,7 +296,7 @@ namespace BrireRa.Aeronautic {
             }
             // A stream-wise position a thousand semispans aft stands in for the far end of each
             // trailing leg, so the open end adds almost nothing at any collocation point.
-            double t = shape.SemispanM * 1000.0;
+            double farAftX = shape.SemispanM * 1000.0;
             var influence = new double[panels][];
             for (int k = 0; k < panels; ++k) {
                 influence[k] = new double[panels];
@@ -308,8 +308,8 @@ namespace BrireRa.Aeronautic {
                     // quarter-chord line, then back aft from the right boundary. The three
                     // segments must keep this order and direction, because swapping an end flips
                     // the sign of that segment.
-                    influence[k][j] = Segment(cx, cz, t, zp, qp, zp) + Segment(cx, cz, qp, zp, qm, zm)
-                            + Segment(cx, cz, qm, zm, t, zm);
+                    influence[k][j] = Segment(cx, cz, farAftX, zp, qp, zp) + Segment(cx, cz, qp, zp, qm, zm)
+                            + Segment(cx, cz, qm, zm, farAftX, zm);
                 }
             }
             // Every collocation point gets the same unit right-hand side, so the solved strengths
@@ -320,30 +320,30 @@ namespace BrireRa.Aeronautic {
             }
             // Solve overwrites both the influence matrix and the circulation array during
             // elimination, so neither may be reused afterwards.
-            double[] lift = Solve(influence, circulation);
+            double[] strengths = Solve(influence, circulation);
             // Average the strengths at mirrored span positions on the wing's stations, and
             // zero the tip.
             var loading = new float[Stations];
             for (int n = 0; n < Stations; ++n) {
                 double span = shape.StationSpan(n);
-                // The lift is sampled at +span and -span and averaged, which folds the full-span
+                // The strengths are sampled at +span and -span and averaged, which folds the full-span
                 // solution onto the half-span stations. Interpolate needs controlZ to ascend, and
                 // it does, since boundary(i) rises with i.
-                loading[n] = (float) ((Interpolate(controlZ, lift, span) + Interpolate(controlZ, lift, -span)) / 2.0);
+                loading[n] = (float) ((Interpolate(controlZ, strengths, span) + Interpolate(controlZ, strengths, -span)) / 2.0);
             }
             // The tip station is forced to zero whatever the interpolation gave, because past the
             // last control point Interpolate would hold the end value.
             loading[Stations - 1] = 0;
             // Normalise to the mean loading over the half-span, clipping negative values.
-            double meanArea = 0;
+            double meanLoading = 0;
             // This is a trapezoid sum over the 63 intervals, divided by 63 to give the mean. If
             // the mean is zero, the division falls back to 1 so the values are only clipped.
             for (int n = 1; n < Stations; ++n) {
-                meanArea += ((double) loading[n - 1] + loading[n]) / 2.0;
+                meanLoading += ((double) loading[n - 1] + loading[n]) / 2.0;
             }
-            meanArea /= Stations - 1;
+            meanLoading /= Stations - 1;
             for (int n = 0; n < Stations; ++n) {
-                loading[n] = (float) Math.Max(loading[n] / (meanArea != 0 ? meanArea : 1.0), 0.0);
+                loading[n] = (float) Math.Max(loading[n] / (meanLoading != 0 ? meanLoading : 1.0), 0.0);
             }
             return loading;
         }
@@ -385,7 +385,7 @@ namespace BrireRa.Aeronautic {
                 double dy = SemispanM / 63;
                 area += ((double) ChordM[i - 1] + ChordM[i]) / 2 * dy;
             }
-            var inner = At(RootSpanM);
+            var root = At(RootSpanM);
             int last = Stations - 1;
             // sweep is from the root leading edge to the tip, over the
             // span outside the root
@@ -394,7 +394,7 @@ namespace BrireRa.Aeronautic {
             spanM = SemispanM * 2;
             // Sweep is measured from the leading edge at RootSpanM, found by interpolation, out to
             // the tip. Below 1 mm of run, it is reported as 0.
-            sweepRad = run > 0.001 ? Math.Atan((LeadingM[last] - inner.LeadingM) / run) : 0.0;
+            sweepRad = run > 0.001 ? Math.Atan((LeadingM[last] - root.LeadingM) / run) : 0.0;
             rootChordM = ChordM[0];
             tipChordM = ChordM[last];
         }
@@ -412,9 +412,9 @@ namespace BrireRa.Aeronautic {
                         pivot = i;
                     }
                 }
-                double[] rowM = matrix[k];
+                double[] row = matrix[k];
                 matrix[k] = matrix[pivot];
-                matrix[pivot] = rowM;
+                matrix[pivot] = row;
                 double t = right[k];
                 right[k] = right[pivot];
                 right[pivot] = t;
@@ -437,12 +437,12 @@ namespace BrireRa.Aeronautic {
             }
             var result = new double[n];
             for (int i = n - 1; i >= 0; --i) {
-                double all = right[i];
+                double sum = right[i];
                 for (int j = i + 1; j < n; ++j) {
-                    all -= matrix[i][j] * result[j];
+                    sum -= matrix[i][j] * result[j];
                 }
                 double diagonal = matrix[i][i];
-                result[i] = all / (diagonal != 0 ? diagonal : 1e-12);
+                result[i] = sum / (diagonal != 0 ? diagonal : 1e-12);
             }
             return result;
         }
