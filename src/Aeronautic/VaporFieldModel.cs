@@ -357,7 +357,7 @@ namespace BrireRa.Aeronautic
             double swell = Smoothstep(f.EdgeBurstM, f.EdgeBurstM + BurstLength * f.EdgeLengthM, streamwise);
             double core = Math.Max(f.EdgeCore * reachM, RopeStart) * (1 + BurstSwell * swell);
             // Past the end the circulation decays with a length of 30% of the edge.
-            double sweep = Math.Exp(-beyond / (0.3 * f.EdgeLengthM));
+            double decay = Math.Exp(-beyond / (0.3 * f.EdgeLengthM));
             if (f.EdgeRopeM > 0)
             {
                 // In rope mode the vortex is a tube along the placed rope line
@@ -388,7 +388,7 @@ namespace BrireRa.Aeronautic
             // Circulation grows linearly along the edge and weakens by up to 30% as the burst
             // swells.
             double circulation = f.EdgeGradient * SideLoading(f, Math.Sign(z) * spanM) * aft
-                * (1 - 0.3 * swell) * sweep;
+                * (1 - 0.3 * swell) * decay;
             return VortexDeficit(f, circulation, r2, core * core);
         }
 
@@ -617,9 +617,8 @@ namespace BrireRa.Aeronautic
             if (span >= f.SemispanM) return 0;
             bool covered = g.Shape.Cover != null;
             double floor = 1;
-            double along = span;
-            double share = along / f.SemispanM;
-            WingShape.Station station = g.Shape.At(along);
+            double share = span / f.SemispanM;
+            WingShape.Station station = g.Shape.At(span);
 
             double chord = Math.Max(station.ChordM, TipStartCore);
             double at = (x - station.LeadingM) / chord;
@@ -702,7 +701,7 @@ namespace BrireRa.Aeronautic
                 intensity = Smoothstep(0, blend / chord, at);
             }
 
-            double warp = NormalCoefficient(xi, load, station.Thickness, f, mach);
+            double coefficient = NormalCoefficient(xi, load, station.Thickness, f, mach);
             double cap = Aerodynamics.CriticalPressure(mach);
             // Only flow already beyond the critical pressure has a shock to model.
             if (sonic < cap)
@@ -714,7 +713,7 @@ namespace BrireRa.Aeronautic
                 // Ahead of the shock the deficit is held at the sonic level. Behind it, it relaxes
                 // toward the post-shock value. Survives lingers for about one evaporation length
                 // past the shock.
-                warp = Math.Min(warp, sonic) * survives + Math.Max(warp, cap) * (1 - survives);
+                coefficient = Math.Min(coefficient, sonic) * survives + Math.Max(coefficient, cap) * (1 - survives);
             }
 
             double strake = StrakeRamp(f, x, span);
@@ -739,7 +738,7 @@ namespace BrireRa.Aeronautic
                 reach *= 1 - (1 - deck) * (1 - g.Shape.Cover.CraftFlat) * (1 - Smoothstep(f.RootSpanM - .3, f.RootSpanM + .3, span));
                 reach *= 1 - ForeWeight(f, x, span) * (1 - Smoothstep(0, .8, deck));
             }
-            return CappedDeficit(-0.7 * mach * mach * warp, mach) * WingCover.Profile(dy, strengthScale, covered) * reach * strake * ForeMask(f, x, y, span) * floor;
+            return CappedDeficit(-0.7 * mach * mach * coefficient, mach) * WingCover.Profile(dy, strengthScale, covered) * reach * strake * ForeMask(f, x, y, span) * floor;
         }
 
         /// <summary>The normal deficit at one chord station</summary>
@@ -1012,7 +1011,7 @@ namespace BrireRa.Aeronautic
             xi = Math.Min(Math.Max(at, 0), 1);
             // The station is capped at ShockTravel, so the canard never reads the deficit's aft
             // fall-off.
-            double warp = NormalCoefficient(Math.Min(xi, ShockTravel), circulation, KspCanardThickness, f, mach);
+            double coefficient = NormalCoefficient(Math.Min(xi, ShockTravel), circulation, KspCanardThickness, f, mach);
             double gain = strength * NoseReach(xi) * FrontTaper(xi);
             double inboard = Math.Max(g.Shape.At(Math.Abs(z)).LeadingM - (leading + chord), 0);
             // Widens outboard as it trails aft of the canard and as the sheet rises
@@ -1020,7 +1019,7 @@ namespace BrireRa.Aeronautic
             double reach = Smoothstep(0, Math.Max(f.CanardRootSpanM, TailLoading), span)
                 * blend * (1 - Smoothstep(f.CanardSemispanM - TailLoading, f.CanardSemispanM + wake, span))
                 * Smoothstep(0, 0.45 / chord, at) * (1 - Smoothstep(1 + inboard / chord, 1 + (inboard + CanardWakeMarginM) / chord, at));
-            return CappedDeficit(-0.7 * mach * mach * warp, mach) * WingCover.Profile(dy, gain, true) * reach;
+            return CappedDeficit(-0.7 * mach * mach * coefficient, mach) * WingCover.Profile(dy, gain, true) * reach;
         }
 
         public static double CanardWakeSpread(double aft, double height)
@@ -1044,19 +1043,19 @@ namespace BrireRa.Aeronautic
             double tipCosSweep = Math.Pow(Math.Cos(Aerodynamics.SweepAt(airframe, .5)), 2);
             double area = Aerodynamics.PlanformOf(airframe).AreaM2;
             double rhoInvLambda = air.DensityKgPerM3 / (8 * Math.PI * Math.PI * air.PressurePa);
-            double spread = MoistCondensation.CondensingDeficit(air, MoistCondensation.Moistest(air, look.HumiditySpread));
+            double saturationDeficit = MoistCondensation.CondensingDeficit(air, MoistCondensation.Moistest(air, look.HumiditySpread));
             SecondarySurface tail = shape.Secondary;
             // A secondary surface takes a share of the wing's circulation, scaled by its area, and
             // capped at 40%. Only a canard takes this share away from the wing.
-            double pass = tail != null ? Math.Min(tail.AreaM2 / Math.Max(area, .001) * (tail.IsCanard ? CanardLoading : TailLoading), MaxSecondShare) : 0;
-            double primaryShare = tail != null && tail.IsCanard ? 1 - pass : 1;
+            double secondShare = tail != null ? Math.Min(tail.AreaM2 / Math.Max(area, .001) * (tail.IsCanard ? CanardLoading : TailLoading), MaxSecondShare) : 0;
+            double primaryShare = tail != null && tail.IsCanard ? 1 - secondShare : 1;
             double circulation = flightState.TipCirculation * primaryShare;
             double tailSpan = tail != null ? tail.SemispanM * 2 : 1;
             // The tail's circulation is scaled by span over tail span, so a smaller tail carries
             // more circulation per span.
-            double tailCirculation = tail != null ? flightState.TipCirculation * pass * span / tailSpan : 0;
+            double tailCirculation = tail != null ? flightState.TipCirculation * secondShare * span / tailSpan : 0;
             double tipCoreM = airframe.TipCoreRadius * span;
-            double tipCoreGammaM = airframe.TipCoreShare * circulation;
+            double tipCoreGamma = airframe.TipCoreShare * circulation;
             double diffusion = 4 * VortexEddyViscosity * circulation / speed;
             // This is the wake's downward drift per metre travelled: circulation over (π²/2·span),
             // divided by speed.
@@ -1093,26 +1092,26 @@ namespace BrireRa.Aeronautic
             double root = shape.At(coverInnerM).LeadingM;
             double rootAtCraft = coverInnerM < shape.RootSpanM ? shape.At(shape.RootSpanM).LeadingM : root;
             double strakeApexM = root;
-            WingShape rope = shape.Cover != null && shape.Cover.SourceShape != null ? shape.Cover.SourceShape : shape;
-            bool phase = true;
+            WingShape edgeShape = shape.Cover != null && shape.Cover.SourceShape != null ? shape.Cover.SourceShape : shape;
+            bool edgeStarts = true;
 
             double firstInnerM = coverInnerM, firstRoot = root;
             if (shape.Cover != null && shape.Cover.SourceExposed != null)
             {
-                phase = false; // Only an exposed source station starts the edge vortex.
+                edgeStarts = false; // Only an exposed source station starts the edge vortex.
                 double bite = double.PositiveInfinity;
                 for (int i = 0; i < 63; i++)
                 {
-                    double actual = rope.StationSpan(i);
-                    if (actual < shape.InnerSpanM || actual > 0.5 * rope.SemispanM || !shape.Cover.SourceExposed[i]) continue;
-                    if (rope.LeadingM[i] < bite) { bite = rope.LeadingM[i]; coverInnerM = actual; phase = true; }
+                    double actual = edgeShape.StationSpan(i);
+                    if (actual < shape.InnerSpanM || actual > 0.5 * edgeShape.SemispanM || !shape.Cover.SourceExposed[i]) continue;
+                    if (edgeShape.LeadingM[i] < bite) { bite = edgeShape.LeadingM[i]; coverInnerM = actual; edgeStarts = true; }
                 }
                 // A start found well outboard of a covered root falls back to that root
-                if (phase && firstInnerM < shape.RootSpanM && coverInnerM > shape.RootSpanM + LerxJumpM) { coverInnerM = firstInnerM; root = firstRoot; }
-                else if (phase) root = bite;
+                if (edgeStarts && firstInnerM < shape.RootSpanM && coverInnerM > shape.RootSpanM + LerxJumpM) { coverInnerM = firstInnerM; root = firstRoot; }
+                else if (edgeStarts) root = bite;
             }
-            double edgeLength = Math.Max(rope.LeadingM[n] - root, 0);
-            EdgePath path = CachedEdgePath(rope, root, edgeLength, coverInnerM);
+            double edgeLength = Math.Max(edgeShape.LeadingM[n] - root, 0);
+            EdgePath path = CachedEdgePath(edgeShape, root, edgeLength, coverInnerM);
             double tipChord = Math.Max(shape.ChordM[n], .001);
             double tailTipChord = tail != null ? tail.TipChordM : 0;
 
@@ -1129,7 +1128,7 @@ namespace BrireRa.Aeronautic
             field.RollBias = Math.Min(Math.Max(flight.RollRateRadPerS * semi / (speed * Math.Max(Math.Abs(alpha), 2 * Degree)), -MaxBias), MaxBias);
             field.SlipBias = Math.Min(Math.Max(2 * beta * Math.Tan(airframe.LeadingEdgeSweepRad), -MaxBias), MaxBias);
             field.VortexK = rhoInvLambda;
-            field.SaturationDeficit = spread;
+            field.SaturationDeficit = saturationDeficit;
             field.SemispanM = semi;
             field.SideKeep = airframe.SideKeep;
             field.RootSpanM = shape.Cover != null ? Math.Max(shape.RootSpanM, shape.Cover.RaisedRootM) : shape.RootSpanM;
@@ -1152,7 +1151,7 @@ namespace BrireRa.Aeronautic
             // Shader keeps this cosine separately from the K-T deficit factor.
             field.Cos2Sweep = Math.Max(tipCosSweep, TipStartCore);
             field.NormalMach = flightState.Mach * Math.Sqrt(tipCosSweep);
-            field.TipCirculation = tipCoreGammaM;
+            field.TipCirculation = tipCoreGamma;
             field.TipCore2M2 = tipCoreM * tipCoreM;
             field.TipStart2M2 = Math.Min(Math.Pow(TipStartCore * tipChord, 2), tipCoreM * tipCoreM);
             field.TipRollupM = rollupM * span;
@@ -1205,20 +1204,20 @@ namespace BrireRa.Aeronautic
                 field.StrakeApexM = shape.Cover.BodyMinX - outbox * 0.3 / 0.7;
                 field.StrakeEndM = shape.Cover.BodyMinX + outbox;
             }
-            field.EdgeGradient = phase && alpha > 0 && edgeLength > .001
+            field.EdgeGradient = edgeStarts && alpha > 0 && edgeLength > .001
                 ? flightState.LeadingEdgeCirculation / edgeLength : 0;
             field.EdgeLengthM = edgeLength;
             field.EdgeCore = airframe.LeadingEdgeCoreRadius;
             field.EdgeHeight = LeadingEdgeVortexHeight * Math.Max(Math.Sin(flowAlphaRd), 0);
             field.EdgeBurstM = flightState.Breakdown * edgeLength;
             field.EdgeBoundM = 0;
-            field.EdgeRopeM = phase && flight.RopeGain > 0 && flight.RopeRadiusM > 0 ? flight.RopeRadiusM : 0;
-            field.EdgeRopeDeficit = field.EdgeRopeM > 0 ? flight.RopeGain * spread : 0;
+            field.EdgeRopeM = edgeStarts && flight.RopeGain > 0 && flight.RopeRadiusM > 0 ? flight.RopeRadiusM : 0;
+            field.EdgeRopeDeficit = field.EdgeRopeM > 0 ? flight.RopeGain * saturationDeficit : 0;
             field.EdgeRopeWalkM = RopeWalk(path, edgeLength, shape.SemispanM - coverInnerM);
-            double seated = Smoothstep(15 * Degree, 35 * Degree, flowAlphaRd);
+            double highAlpha = Smoothstep(15 * Degree, 35 * Degree, flowAlphaRd);
             field.EdgeRopeLengthM = field.EdgeRopeM <= 0 ? 0
                 : field.EdgeRopeWalkM > 0 ? 0.98 * field.EdgeRopeWalkM
-                : RopeChords * shape.At(shape.RootSpanM).ChordM * (1 - RopeBurstShare * seated);
+                : RopeChords * shape.At(shape.RootSpanM).ChordM * (1 - RopeBurstShare * highAlpha);
             field.EdgeRopeFlare = Math.Tan(Math.Min(RopeFlareShare * Math.Max(flowAlphaRd, 0), RopeFlareDeg * Degree));
             field.EdgeTrailM = Math.Max(edgeLength * 0.6,
                 field.EdgeRopeM > 0 ? field.EdgeRopeWalkM + 4 * (field.EdgeRopeWalkM > 0 ? RopeBreak : RopeTrail) * field.EdgeRopeLengthM - edgeLength : 0);
@@ -1283,8 +1282,8 @@ namespace BrireRa.Aeronautic
                 floorMaxChord = Math.Max(floorMaxChord, chord);
             }
             // Below this deficit nothing is drawn, so the bounds enclose only what exceeds it
-            double boundFloor = Math.Max(spread, BoundFloor);
-            bool phased = false;
+            double boundFloor = Math.Max(saturationDeficit, BoundFloor);
+            bool visible = false;
             double[] boundMin = state.BoundsMin, boundMax = state.BoundsMax;
 
             // Each wingtip vortex: as far as its trail carries a visible deficit
@@ -1334,7 +1333,7 @@ namespace BrireRa.Aeronautic
                                 }
                             }
                         }
-                        Union(ref phased, boundMin, boundMax, low[0], low[1], low[2], high[0], high[1], high[2]);
+                        Union(ref visible, boundMin, boundMax, low[0], low[1], low[2], high[0], high[1], high[2]);
                     }
                 }
             }
@@ -1372,7 +1371,7 @@ namespace BrireRa.Aeronautic
                     top = Math.Max(top, field.RopeHeightM + Math.Max(field.RopeSlopeY, 0) * (field.EdgeRopeLengthM + aft));
                     wingReach = Math.Max(wingReach, field.RopeSpanM + Math.Abs(field.RopeSlopeZ) * (field.EdgeRopeLengthM + aft));
                 }
-                Union(ref phased, boundMin, boundMax, root - pad, floorMinY - pad, -wingReach - pad,
+                Union(ref visible, boundMin, boundMax, root - pad, floorMinY - pad, -wingReach - pad,
                     root + edgeLength + aft + pad, top + pad, wingReach + pad);
             }
 
@@ -1396,7 +1395,7 @@ namespace BrireRa.Aeronautic
             {
                 double steep = WingFieldHeight * field.ReachScale * Math.Min(floorMaxChord, field.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), WingHeightMinBeta);
                 field.WingBoundM = steep * WingCover.ProfileTop(worst / boundFloor, shape.Cover != null) * 1.1 + 0.05;
-                Union(ref phased, boundMin, boundMax,
+                Union(ref visible, boundMin, boundMax,
                     floorMinX - 0.05 * floorMaxChord - (shape.Cover != null ? shape.Cover.FrontM : 0),
                     floorMinY - 0.05, -semi,
                     floorMaxX + 0.1 * field.TipChordM + (shape.Cover != null ? Math.Max(CoverTrailM, field.BodyTrailM) + WingCover.FlowLean * (field.WingBoundM + CoverTrailM) : 0),
@@ -1423,7 +1422,7 @@ namespace BrireRa.Aeronautic
                     double ramp = shape.Cover != null ? 1.2 : 0;
                     double low = Math.Min(field.CanardRootHeightM, field.CanardTipHeightM) - 0.1;
                     double upper = Math.Max(field.CanardRootHeightM, field.CanardTipHeightM) + 0.2 * field.CanardRootChordM;
-                    Union(ref phased, boundMin, boundMax, front - 0.05, low, -field.CanardSemispanM - CanardWakeMarginM,
+                    Union(ref visible, boundMin, boundMax, front - 0.05, low, -field.CanardSemispanM - CanardWakeMarginM,
                         back + 0.1 + CanardWakeMarginM + WingCover.FlowLean * (field.CanardBoundM + ramp), upper + field.CanardBoundM + ramp, field.CanardSemispanM + CanardWakeMarginM);
                 }
             }
@@ -1445,7 +1444,7 @@ namespace BrireRa.Aeronautic
                 if (boundFloor < 1 && field.BodyDeficitAtSurface > boundFloor)
                 {
                     field.BodyBoundM = field.BodyReachM * WingCover.ProfileTop(field.BodyDeficitAtSurface / boundFloor, true) * 1.1 + 0.05;
-                    Union(ref phased, boundMin, boundMax,
+                    Union(ref visible, boundMin, boundMax,
                         cover.BodyMinX - cover.CellM * 3,
                         cover.BodyTopM - 1.2 - 1,
                         -cover.BodySpanM - cover.CellM * 3,
@@ -1492,12 +1491,12 @@ namespace BrireRa.Aeronautic
                 field.ConeBoundM = inside * 1.15 + 0.2;
                 double pad = field.ConeBoundM;
                 double end = (field.ConeShock + field.ConeShockWidth + ConeShockLean * pad / field.BodyLengthM + RopeStart) * field.BodyLengthM - field.NoseM;
-                Union(ref phased, boundMin, boundMax, -field.NoseM, field.BodyHeightM - pad, -pad, end, field.BodyHeightM + pad, pad);
+                Union(ref visible, boundMin, boundMax, -field.NoseM, field.BodyHeightM - pad, -pad, end, field.BodyHeightM + pad, pad);
             }
             else field.ConeStrength = 0;
 
-            state.Visible = phased;
-            if (!phased)
+            state.Visible = visible;
+            if (!visible)
             {
                 // An invisible state reports an empty box at the origin.
                 for (int i = 0; i < 3; i++) { boundMin[i] = 0; boundMax[i] = 0; }
