@@ -31,18 +31,18 @@ namespace BrireRa
                     if (r.GetComponentInParent<Part>() != part) continue;
                     if (r.sharedMaterial != null && r.sharedMaterial.shader != null
                         && r.sharedMaterial.shader.name.StartsWith("Waterfall")) continue;
-                    SkinnedMeshRenderer sr = r as SkinnedMeshRenderer;
+                    SkinnedMeshRenderer skinned = r as SkinnedMeshRenderer;
                     MeshFilter mf = r.GetComponent<MeshFilter>();
-                    Mesh mesh = sr != null ? sr.sharedMesh
+                    Mesh mesh = skinned != null ? skinned.sharedMesh
                               : r is MeshRenderer && mf != null ? mf.sharedMesh : null;
                     if (mesh == null) continue;
                     // Vertex data of an unreadable mesh can't be read on the CPU. Skinned meshes
                     // are exempt because the baked copy is read instead.
-                    if (sr == null && !mesh.isReadable) continue;
+                    if (skinned == null && !mesh.isReadable) continue;
                     // Static meshes copy vertices and triangles once here; skinned ones keep only
                     // the renderer because their shape changes each frame.
-                    cache.Add(sr != null
-                        ? new Cached { Renderer = r, Owner = part, Skin = sr }
+                    cache.Add(skinned != null
+                        ? new Cached { Renderer = r, Owner = part, Skin = skinned }
                         : new Cached { Renderer = r, Owner = part,
                                        Local = mesh.vertices, Triangles = mesh.triangles });
                 }

@@ -70,7 +70,7 @@ namespace BrireRa
             }
         }
 
-        private void Pick(Vector3 camera)
+        private void Pick(Vector3 cameraPosition)
         {
             wanted.Clear();
             near.Clear();
@@ -86,7 +86,7 @@ namespace BrireRa
 
                 // The distance is needed either way to order them, so take it here once
                 // rather than ordering by one measure and culling by another.
-                float distance = (v.CoM - camera).magnitude;
+                float distance = (v.CoM - cameraPosition).magnitude;
                 if (distance > MaxDistanceM) continue;
 
                 if (Lifts(v)) near.Add(new KeyValuePair<float, Vessel>(distance, v));

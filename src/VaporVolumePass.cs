@@ -20,7 +20,7 @@ namespace BrireRa
         /// <summary>Render at full instead of half resolution when any draw of the frame
         /// asks to protect thin ropes.</summary>
         public static bool ProtectThinRopes = true;
-        private static readonly int volume = Shader.PropertyToID("_WVVolume");
+        private static readonly int volumeId = Shader.PropertyToID("_WVVolume");
         private sealed class Pass
         {
             public Camera Camera;
@@ -76,10 +76,10 @@ namespace BrireRa
             // The buffer is rebuilt on each submit, so it always holds every draw of the frame so
             // far.
             commands.Clear();
-            commands.GetTemporaryRT(volume, width, height, 0, FilterMode.Point,
+            commands.GetTemporaryRT(volumeId, width, height, 0, FilterMode.Point,
                 SystemInfo.SupportsRenderTextureFormat(RenderTextureFormat.ARGBHalf)
                     ? RenderTextureFormat.ARGBHalf : RenderTextureFormat.ARGB32);
-            commands.SetRenderTarget(volume);
+            commands.SetRenderTarget(volumeId);
             commands.ClearRenderTarget(false, true, Color.clear);
             var projection = GL.GetGPUProjectionMatrix(camera.projectionMatrix, true);
             commands.SetViewProjectionMatrices(camera.worldToCameraMatrix, projection);
@@ -91,7 +91,7 @@ namespace BrireRa
             commands.SetInvertCulling(false);
             commands.SetGlobalFloat("_VaporDepthFlip", 0f);
             commands.SetGlobalVector("_WVVolumeSize", new Vector4(width, height, 1f / width, 1f / height));
-            commands.SetGlobalTexture("_WVVolumeTexture", volume);
+            commands.SetGlobalTexture("_WVVolumeTexture", volumeId);
             if (screen == null)
             {
                 screen = new Mesh { name = "Vapor fullscreen quad",
@@ -102,7 +102,7 @@ namespace BrireRa
             commands.SetRenderTarget(BuiltinRenderTextureType.CameraTarget, RenderBufferLoadAction.Load, RenderBufferStoreAction.Store);
             commands.DrawMesh(screen, Matrix4x4.identity, pass.Composite, 0, 0);
             // The temporary target lives only within the buffer, between Get and Release.
-            commands.ReleaseTemporaryRT(volume);
+            commands.ReleaseTemporaryRT(volumeId);
             return true;
         }
         private static void ClearStale(Camera camera)

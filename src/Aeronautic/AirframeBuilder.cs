@@ -27,22 +27,22 @@ namespace BrireRa.Aeronautic
             shape = null;
 
             var wings = new List<SurfacePolygon>();
-            double longest = 0;
+            double widestReach = 0;
             foreach (SurfacePolygon p in parts)
             {
                 // Polygons with fewer than three vertices enclose no area, so they are dropped
                 // along with steep walls.
                 if (p.NormalY < MinNormalY || p.X.Length < 3) continue;
                 wings.Add(p);
-                longest = Math.Max(longest, Reach(p));
+                widestReach = Math.Max(widestReach, Reach(p));
             }
             if (wings.Count == 0) return false;
 
             // The body radius only counts as the wing root offset when it is less than half the
             // widest reach; otherwise the wings are measured from the centreline.
-            double linkM = bodyRadiusM < BodyReachShare * longest ? bodyRadiusM : 0;
+            double rootOffsetM = bodyRadiusM < BodyReachShare * widestReach ? bodyRadiusM : 0;
 
-            PlanformMeasure.Result measured = PlanformMeasure.Measure(wings, linkM);
+            PlanformMeasure.Result measured = PlanformMeasure.Measure(wings, rootOffsetM);
             if (measured == null) return false;
             shape       = measured.Shape;
             // Last station of the shape's chord table, read as the tip chord.

@@ -40,13 +40,13 @@ namespace BrireRa.Aeronautic
             double altitude = Math.Max(0.0, Math.Min(altitudeM, CeilingM));
             double temperature = SeaLevelK;
             double ratio = 1.0;
-            int layers = Layers.GetLength(0);
-            for (int i = 0; i < layers; i++)
+            int layerCount = Layers.GetLength(0);
+            for (int i = 0; i < layerCount; i++)
             {
                 double baseM = Layers[i, 0];
                 double lapse = Layers[i, 1];
                 // The last layer has no top and simply runs on to the altitude.
-                double topM = i + 1 < layers ? Layers[i + 1, 0] : double.PositiveInfinity;
+                double topM = i + 1 < layerCount ? Layers[i + 1, 0] : double.PositiveInfinity;
                 double depth = Math.Min(altitude, topM) - baseM;
                 // Stops once a layer's base is at or above the altitude.
                 if (depth <= 0.0) break;
@@ -77,10 +77,10 @@ namespace BrireRa.Aeronautic
 
         public static double DewPoint(double vapourPa)
         {
-            double g = Math.Log(Math.Max(vapourPa, 1e-6) / 610.94);
+            double logRatio = Math.Log(Math.Max(vapourPa, 1e-6) / 610.94);
             // Exact inverse of SaturationPressure; the vapour floor keeps the logarithm finite at
             // zero humidity.
-            return 273.15 + 243.04 * g / (17.625 - g);
+            return 273.15 + 243.04 * logRatio / (17.625 - logRatio);
         }
 
         public static double MixingRatio(double vapourPa, double pressurePa)

@@ -345,14 +345,13 @@ namespace BrireRa.Aeronautic
         {
             // Float texels with no mipmaps. The final argument marks the data as linear, so the
             // stored values reach the shader without sRGB conversion.
-            Texture2D texture = new Texture2D(width, height, TextureFormat.RGBAFloat, false, true)
+            return new Texture2D(width, height, TextureFormat.RGBAFloat, false, true)
             {
                 name = name,
                 filterMode = FilterMode.Bilinear,
                 wrapMode = TextureWrapMode.Clamp,
                 anisoLevel = 0
             };
-            return texture;
         }
 
         /// <summary>
@@ -504,10 +503,9 @@ namespace BrireRa.Aeronautic
             Material.SetVector(CanardAId, new Vector4((float)f.CanardRootSpanM, (float)f.CanardSemispanM, (float)f.CanardRootLeadingM, (float)f.CanardRootChordM));
             Material.SetVector(CanardBId, new Vector4((float)f.CanardTipLeadingM, (float)f.CanardTipChordM, (float)f.CanardRootHeightM, (float)f.CanardTipHeightM));
             Material.SetVector(CanardCId, new Vector4((float)f.CanardSection, (float)f.CanardBoundM, 0f, 0f));
-            WingCover wc = written;
             // Packs the body box's x range, span and a margin of three cells. It is all zeros when
             // the cover has no body grid.
-            Material.SetVector(BodyBoxId, wc != null && wc.Body != null ? new Vector4((float)wc.BodyMinX, (float)wc.BodyMaxX, (float)wc.BodySpanM, (float)wc.CellM * 3f) : Vector4.zero);
+            Material.SetVector(BodyBoxId, written != null && written.Body != null ? new Vector4((float)written.BodyMinX, (float)written.BodyMaxX, (float)written.BodySpanM, (float)written.CellM * 3f) : Vector4.zero);
             Material.SetFloat(SectionLiftMId, (float)f.SectionLiftM);
             Material.SetFloat(ReachChordMId, (float)f.ReachChordM);
             Material.SetFloat(SeparationId, (float)f.Separation);
