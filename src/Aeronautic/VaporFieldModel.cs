@@ -1102,9 +1102,9 @@ namespace BrireRa.Aeronautic
                 double bite = double.PositiveInfinity;
                 for (int i = 0; i < 63; i++)
                 {
-                    double actual = edgeShape.StationSpan(i);
-                    if (actual < shape.InnerSpanM || actual > 0.5 * edgeShape.SemispanM || !shape.Cover.SourceExposed[i]) continue;
-                    if (edgeShape.LeadingM[i] < bite) { bite = edgeShape.LeadingM[i]; coverInnerM = actual; edgeStarts = true; }
+                    double stationSpan = edgeShape.StationSpan(i);
+                    if (stationSpan < shape.InnerSpanM || stationSpan > 0.5 * edgeShape.SemispanM || !shape.Cover.SourceExposed[i]) continue;
+                    if (edgeShape.LeadingM[i] < bite) { bite = edgeShape.LeadingM[i]; coverInnerM = stationSpan; edgeStarts = true; }
                 }
                 // A start found well outboard of a covered root falls back to that root
                 if (edgeStarts && firstInnerM < shape.RootSpanM && coverInnerM > shape.RootSpanM + LerxJumpM) { coverInnerM = firstInnerM; root = firstRoot; }
@@ -1182,15 +1182,15 @@ namespace BrireRa.Aeronautic
             field.ForeEnabled = 0;
             if (shape.Canard == null && shape.Cover != null && shape.Cover.RawTop != null && rootAtCraft - strakeApexM > LerxMinM)
             {
-                double foreworkMax = WingCover.Empty, foreStart = strakeApexM - (rootAtCraft - strakeApexM) * 0.5;
-                for (int o = 0; o <= 24; o++) foreworkMax = Math.Max(foreworkMax, shape.Cover.SampleRawRoof(foreStart + (rootAtCraft - foreStart) * o / 24, 0));
-                double rootMax = shape.At(shape.RootSpanM).MidM;
+                double foreRoofMax = WingCover.Empty, foreStart = strakeApexM - (rootAtCraft - strakeApexM) * 0.5;
+                for (int o = 0; o <= 24; o++) foreRoofMax = Math.Max(foreRoofMax, shape.Cover.SampleRawRoof(foreStart + (rootAtCraft - foreStart) * o / 24, 0));
+                double rootMidM = shape.At(shape.RootSpanM).MidM;
                 // A forebody counts only when its roof rises 0.3 m or more above the wing root.
-                if (foreworkMax > rootMax + 0.3)
+                if (foreRoofMax > rootMidM + 0.3)
                 {
                     field.ForeEnabled = 1;
                     field.ForeStartM = rootAtCraft;
-                    field.ForeTopM = foreworkMax - 0.12;
+                    field.ForeTopM = foreRoofMax - 0.12;
                     field.ForeEndM = rootAtCraft + Math.Max(0.5, shape.At(shape.RootSpanM).ChordM * RopeChords);
                 }
             }
@@ -1339,25 +1339,25 @@ namespace BrireRa.Aeronautic
             }
 
             // The edge vortex, with its strongest loading along the edge
-            double muWorst = 0;
+            double reachRatioWorst = 0;
             for (int i = 1; i < 64; i++)
             {
-                double actual = i / 63.0 * edgeLength;
+                double alongM = i / 63.0 * edgeLength;
                 // The worst ratio of edge length to reach feeds the loading estimate.
-                muWorst = Math.Max(muWorst, actual / Math.Max(path.ReachM[i], .001));
+                reachRatioWorst = Math.Max(reachRatioWorst, alongM / Math.Max(path.ReachM[i], .001));
             }
             double loadWorst = Math.Max(SideLoading(field, semi), SideLoading(field, -semi));
-            double gradientShare = field.EdgeGradient * loadWorst * muWorst / Math.Max(field.EdgeCore, .001);
-            double core2Share = rhoInvLambda * gradientShare * gradientShare;
+            double gradientShare = field.EdgeGradient * loadWorst * reachRatioWorst / Math.Max(field.EdgeCore, .001);
+            double edgePeak = rhoInvLambda * gradientShare * gradientShare;
             if (field.EdgeRopeM > 0)
-                core2Share = field.EdgeRopeDeficit * loadWorst / Math.Max(boundFloor, 1E-09) > 1 ? boundFloor * 2 : 0;
-            if (boundFloor < 1 && core2Share > boundFloor && field.EdgeGradient > 0)
+                edgePeak = field.EdgeRopeDeficit * loadWorst / Math.Max(boundFloor, 1E-09) > 1 ? boundFloor * 2 : 0;
+            if (boundFloor < 1 && edgePeak > boundFloor && field.EdgeGradient > 0)
             {
                 double reach = path.ReachM[n];
-                double aloneM = field.EdgeCore * reach;
+                double coreM = field.EdgeCore * reach;
                 double gamma = field.EdgeGradient * loadWorst * edgeLength;
-                double forecast = Math.Sqrt(Math.Max(rhoInvLambda * gamma * gamma / boundFloor - aloneM * aloneM, 0));
-                field.EdgeBoundM = Math.Max(forecast, 3 * aloneM) * 1.15 + 0.1;
+                double forecast = Math.Sqrt(Math.Max(rhoInvLambda * gamma * gamma / boundFloor - coreM * coreM, 0));
+                field.EdgeBoundM = Math.Max(forecast, 3 * coreM) * 1.15 + 0.1;
                 if (field.EdgeRopeM > 0)
                     field.EdgeBoundM = field.EdgeRopeM * Math.Pow(Math.Log(Math.Max(field.EdgeRopeDeficit * loadWorst / boundFloor, 1)), .25) * 1.15 + 0.1;
                 double pad = field.EdgeBoundM, aft = field.EdgeTrailM;
