@@ -1004,10 +1004,10 @@ namespace BrireRa.Aeronautic
             int count = WingShape.Stations;
             // Neighbours are read from the edges before this pass, so a station pulled forward
             // does not pull its neighbours on in turn.
-            double[] run = new double[count];
+            double[] priorLeading = new double[count];
             for (int n = 0; n < count; n++)
             {
-                run[n] = shape.LeadingM[n];
+                priorLeading[n] = shape.LeadingM[n];
             }
             for (int n = 0; n < count; n++)
             {
@@ -1016,11 +1016,11 @@ namespace BrireRa.Aeronautic
                 double far = double.PositiveInfinity;
                 for (int m = n - 1; m >= 0 && shape.StationSpan(m) >= span - NarrowM; m--)
                 {
-                    near = Math.Min(near, run[m]);
+                    near = Math.Min(near, priorLeading[m]);
                 }
                 for (int m = n + 1; m < count && shape.StationSpan(m) <= span + NarrowM; m++)
                 {
-                    far = Math.Min(far, run[m]);
+                    far = Math.Min(far, priorLeading[m]);
                 }
                 // The innermost station has no inboard neighbours and is judged by the outboard
                 // side alone.
@@ -1030,15 +1030,15 @@ namespace BrireRa.Aeronautic
                 }
                 // The later of the two foremost edges: a station is only pulled forward when both
                 // sides reach ahead of it; an empty side leaves infinity and nothing moves.
-                double gap = Math.Max(near, far);
-                if (gap >= run[n])
+                double edge = Math.Max(near, far);
+                if (edge >= priorLeading[n])
                 {
                     continue;
                 }
-                double trailing = run[n] + shape.ChordM[n];
-                shape.LeadingM[n] = (float)gap;
+                double trailing = priorLeading[n] + shape.ChordM[n];
+                shape.LeadingM[n] = (float)edge;
                 // The trailing edge is kept, so the chord grows by how far the edge moves forward.
-                shape.ChordM[n] = (float)(trailing - gap);
+                shape.ChordM[n] = (float)(trailing - edge);
             }
         }
 
@@ -1159,10 +1159,10 @@ namespace BrireRa.Aeronautic
         private void BridgeSkin(WingShape shape)
         {
             int count = WingShape.Stations;
-            double[] run = new double[count];
+            double[] priorLeading = new double[count];
             for (int n = 0; n < count; n++)
             {
-                run[n] = shape.LeadingM[n];
+                priorLeading[n] = shape.LeadingM[n];
             }
             for (int n = 0; n < count; n++)
             {
@@ -1171,30 +1171,30 @@ namespace BrireRa.Aeronautic
                 {
                     continue;
                 }
-                double near = run[n];
+                double bridged = priorLeading[n];
                 for (int m = 0; m < count; m++)
                 {
-                    double range = Math.Abs(shape.StationSpan(m) - span);
+                    double apart = Math.Abs(shape.StationSpan(m) - span);
                     // Neighbours within SkinBridgeM of span, inside the semispan, including the
                     // station itself.
-                    if (range > SkinBridgeM || shape.StationSpan(m) >= shape.SemispanM)
+                    if (apart > SkinBridgeM || shape.StationSpan(m) >= shape.SemispanM)
                     {
                         continue;
                     }
                     // A neighbour's edge plus one metre per metre of span apart: a neighbour 0.5 m
                     // away at 2.0 allows this station to come forward to 2.5.
-                    near = Math.Min(near, run[m] + SkinBridgeSlope * range);
+                    bridged = Math.Min(bridged, priorLeading[m] + SkinBridgeSlope * apart);
                 }
                 // The bridged edge may not pass the canard floor, unless the craft is flat.
-                near = Math.Max(near, SkinFloor(shape, span));
-                if (near >= run[n])
+                bridged = Math.Max(bridged, SkinFloor(shape, span));
+                if (bridged >= priorLeading[n])
                 {
                     continue;
                 }
                 // The roof is sampled 0.1 m behind the proposed edge on both sides, and the higher
                 // is kept.
-                double peak = Math.Max(MeshRoof(near + 0.1, span),
-                    MeshRoof(near + 0.1, -span));
+                double peak = Math.Max(MeshRoof(bridged + 0.1, span),
+                    MeshRoof(bridged + 0.1, -span));
                 // A bridge is only taken over roof between SkinValleyM below and 0.6 m above the
                 // station's mid height.
                 if (peak <= Empty || peak > shape.MidM[n] + 0.6
@@ -1203,8 +1203,8 @@ namespace BrireRa.Aeronautic
                     continue;
                 }
                 double trailing = shape.LeadingM[n] + shape.ChordM[n];
-                shape.LeadingM[n] = (float)near;
-                shape.ChordM[n] = (float)(trailing - near);
+                shape.LeadingM[n] = (float)bridged;
+                shape.ChordM[n] = (float)(trailing - bridged);
             }
         }
 
@@ -1322,26 +1322,26 @@ namespace BrireRa.Aeronautic
                 int v = Math.Min(Height - 1, Math.Max(0, (int)(span / CellM)));
                 double leading = shape.LeadingM[n];
                 double trailing = leading + shape.ChordM[n];
-                double run = 0.0;
+                double miss = 0.0;
                 double abscissa = leading;
                 // Column holding the current leading edge, clamped to the last column.
                 int start = Math.Min(Width - 1, (int)((leading - OriginX) / CellM));
                 for (int u = start; u >= 0; u--)
                 {
-                    double cell = OriginX + (u + 0.5) * CellM;
+                    double cellX = OriginX + (u + 0.5) * CellM;
                     // The walk reaches at most 2 m, or MantleSpreadM of the chord if less, forward
                     // of the edge.
-                    if (leading - cell > Math.Min(2.0, shape.ChordM[n] * MantleSpreadM))
+                    if (leading - cellX > Math.Min(2.0, shape.ChordM[n] * MantleSpreadM))
                     {
                         break;
                     }
                     double roof = Top[v * Width + u];
                     bool ok = roof > Empty && roof >= shape.MidM[n] - TopToleranceM
                         && roof <= shape.MidM[n] + 0.6;
-                    // run grows by a cell per miss and resets on a hit, so the walk ends on the
+                    // miss grows by a cell per miss and resets on a hit, so the walk ends on the
                     // third miss in a row.
-                    run = ok ? 0.0 : run + CellM;
-                    if (run > 2.0 * CellM)
+                    miss = ok ? 0.0 : miss + CellM;
+                    if (miss > 2.0 * CellM)
                     {
                         break;
                     }
@@ -1349,7 +1349,7 @@ namespace BrireRa.Aeronautic
                     {
                         // The edge moves to the front boundary of the hit cell, and that cell is
                         // marked as wing.
-                        abscissa = Math.Min(abscissa, cell - CellM * 0.5);
+                        abscissa = Math.Min(abscissa, cellX - CellM * 0.5);
                         Wing[v * Width + u] = 1.0f;
                     }
                 }
