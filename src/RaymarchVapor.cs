@@ -1107,9 +1107,6 @@ namespace BrireRa
             lastShape = shape;
             lastShapeAt = job.At;
             newMeasure = true;
-            int flags = job.Flags;
-            int pods = job.Pods;
-            bool grounded = job.Grounded;
             // Quiet re-measures return before the airframe log.
             if (remeasuring && !WingVaporAddon.Verbose)
                 return true;
@@ -1121,8 +1118,8 @@ namespace BrireRa
                 + "body {7:F1} m x {8:F2} m, {9} outlines ({10} of them flags on a wing), axes nose={11} up={12}",
                 v.vesselName, airframe.SpanM, airframe.RootChordM,
                 airframe.TipChordM, airframe.LeadingEdgeSweepRad * 180.0 / Math.PI, airframe.RootSpanM, secondary,
-                airframe.FuselageLengthM, airframe.FuselageRadiusM, surfaces.Count, flags,
-                pods > 0 ? "pod" : "guess", grounded ? "sky" : "frame"));
+                airframe.FuselageLengthM, airframe.FuselageRadiusM, surfaces.Count, job.Flags,
+                job.Pods > 0 ? "pod" : "guess", job.Grounded ? "sky" : "frame"));
             return true;
         }
 
