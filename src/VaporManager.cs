@@ -39,9 +39,6 @@ namespace BrireRa
         public Quaternion Attitude;
         public Vector3 Velocity;
         public float RawLoadG;
-        /// <summary>
-        /// A double, unlike the other single-precision inputs.
-        /// </summary>
         public double AltitudeM;
         public Vector3 SunDirection;
         public float Daylight;
@@ -53,14 +50,8 @@ namespace BrireRa
         /// The tick's elapsed time, so per-tick rates are scaled by it.
         /// </summary>
         public float Dt;
-        /// <summary>
-        /// Read fresh each tick along with the other inputs.
-        /// </summary>
         public bool Grounded;
         public bool GearDown;
-        /// <summary>
-        /// Two components, kept as a pair in one vector.
-        /// </summary>
         public Vector2 WingFlex;
     }
 }

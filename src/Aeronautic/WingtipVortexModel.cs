@@ -20,9 +20,6 @@ namespace BrireRa.Aeronautic
     }
     public struct VaporConstants
     {
-        /// <summary>
-        /// Wing settings are grouped apart from the cone settings below.
-        /// </summary>
         public double WingScale;
         public double WingSonic;
         public double WingBeta;
@@ -47,9 +44,6 @@ namespace BrireRa.Aeronautic
         public double AngleOfAttackRad;
         public double SideslipRad;
         public double RollRateRadPerS;
-        /// <summary>
-        /// Three separate values declared on one line.
-        /// </summary>
         public double BodyCover, CanardCut, SheetCut;
         public double RopeGain;
         public double RopeRadiusM;
