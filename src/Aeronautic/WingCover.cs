@@ -944,7 +944,7 @@ namespace BrireRa.Aeronautic
                         {
                             continue;
                         }
-                        // Without overlap, the crossing reaching farthest aft (largest aftEnds) that
+                        // Without overlap, the crossing reaching farthest aft (largest aft end) that
                         // still starts ahead of the trailing edge is taken.
                         if (forward < 0 || aftEnds[mark] > aftEnds[forward])
                         {
